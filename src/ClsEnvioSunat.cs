@@ -1,7 +1,6 @@
 using log4net;
-using SEE_PRISATRO_BE;
-using SEE_PRISATRO_BE_Apis;
-using ZENDAREL.Respuestas;
+using GARTALIO_BE;
+using GARTALIO_BE_Apis;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -10,7 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
-using SEE_PRISATRO_APIs;
+using GARTALIO_APIs;
 using System.Reflection;
 
 namespace ZENDAREL
@@ -18,16 +17,16 @@ namespace ZENDAREL
     public class ClsEnvioSunat
     {
         //clase para errores
-        SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat;
+        GARTALIO_DA.ClstblErrores_DA _erroresSunat;
         Cls_GuardarXML_PDF _cpes;
-        SEE_PRISATRO_DA.Cls_Servicio_Envio_DA _servicioDa;
+        GARTALIO_DA.Cls_Servicio_Envio_DA _servicioDa;
         //fin clase errores
         #region constructor
         public ClsEnvioSunat()
         {
-            _erroresSunat       = new SEE_PRISATRO_DA.ClstblErrores_DA();
+            _erroresSunat       = new GARTALIO_DA.ClstblErrores_DA();
             _cpes               = new Cls_GuardarXML_PDF();
-            _servicioDa         = new SEE_PRISATRO_DA.Cls_Servicio_Envio_DA();
+            _servicioDa         = new GARTALIO_DA.Cls_Servicio_Envio_DA();
         }
         #endregion
 
@@ -268,7 +267,7 @@ namespace ZENDAREL
             string MetodoWebServiceGR = "sendBill";
 
             Cls_GuardarXML_PDF _cpes_GR = new Cls_GuardarXML_PDF();
-            SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat_GR = new SEE_PRISATRO_DA.ClstblErrores_DA();
+            GARTALIO_DA.ClstblErrores_DA _erroresSunat_GR = new GARTALIO_DA.ClstblErrores_DA();
 
             try
             {
@@ -341,8 +340,8 @@ namespace ZENDAREL
             string pUsuario = oParametros.VUsernameWS;
             string pClave = oParametros.VPasswordWS;
             string methodSummary = oParametros.VServiceMethodSummary;
-            SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat = new SEE_PRISATRO_DA.ClstblErrores_DA();
-            SEE_PRISATRO_DA.Cls_Servicio_Envio_DA _servicioDa = new SEE_PRISATRO_DA.Cls_Servicio_Envio_DA();
+            GARTALIO_DA.ClstblErrores_DA _erroresSunat = new GARTALIO_DA.ClstblErrores_DA();
+            GARTALIO_DA.Cls_Servicio_Envio_DA _servicioDa = new GARTALIO_DA.Cls_Servicio_Envio_DA();
             Cls_GuardarXML_PDF _cpes = new Cls_GuardarXML_PDF();
             try
             {
@@ -405,7 +404,7 @@ namespace ZENDAREL
             string pUsuario = oParametros.VUsernameWS;
             string pClave = oParametros.VPasswordWS;
             string methodSummary = oParametros.VServiceMethodSummary;
-            SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat = new SEE_PRISATRO_DA.ClstblErrores_DA();
+            GARTALIO_DA.ClstblErrores_DA _erroresSunat = new GARTALIO_DA.ClstblErrores_DA();
             Cls_GuardarXML_PDF _cpes = new Cls_GuardarXML_PDF();
             try
             {
@@ -471,7 +470,7 @@ namespace ZENDAREL
             string pClaveQAS = oParametros.VPasswordWS;
             oCDR = new FAC_CDR();
             //
-            SEE_PRISATRO_DA.ClstblErrores_DA _RespuestaSunat = new SEE_PRISATRO_DA.ClstblErrores_DA();
+            GARTALIO_DA.ClstblErrores_DA _RespuestaSunat = new GARTALIO_DA.ClstblErrores_DA();
             Cls_GuardarXML_PDF _cpes = new Cls_GuardarXML_PDF();
             // FEC_EMIS is parsed and rewritten as yyyyMMdd, so the name matches the one used when
             // the summary was sent.
@@ -563,7 +562,7 @@ namespace ZENDAREL
             string pClave = oParametros.VPasswordWS;
 
             string pNombreZip = string.Empty;
-            SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat = new SEE_PRISATRO_DA.ClstblErrores_DA();
+            GARTALIO_DA.ClstblErrores_DA _erroresSunat = new GARTALIO_DA.ClstblErrores_DA();
             Cls_GuardarXML_PDF _cpes = new Cls_GuardarXML_PDF();
             try
             {
@@ -608,7 +607,7 @@ namespace ZENDAREL
                         try
                         {
                             #region BOLETA CONSULTAS
-                            var CPE_CABECERA_DA = new SEE_PRISATRO_DA.ClsCpe_Cabecera_DA();
+                            var CPE_CABECERA_DA = new GARTALIO_DA.ClsCpe_Cabecera_DA();
                             string cpeid = String.Empty;
                             var numero_boletas_dt = CPE_CABECERA_DA.consultaNumcpesBoletasDAIntegracion(ref cpeid,
                                 oCabeceraList[i].COD_TIP_CPE, oCabeceraList[i].TXT_SERIE, oCabeceraList[i].TXT_CORRELATIVO,
@@ -700,9 +699,9 @@ namespace ZENDAREL
             string usuarioGR = oParametros.VUsernameWS;
             string claveGR = oParametros.VPasswordWS;
             string MetodoWebServiceGR = oParametros.VServiceMe;
-            SEE_PRISATRO_DA.ClstblErrores_DA _erroresSunat_RET = new SEE_PRISATRO_DA.ClstblErrores_DA();
-            SEE_PRISATRO_DA.ClsQuerys _eq = new SEE_PRISATRO_DA.ClsQuerys();
-            SEE_PRISATRO_DA.ClsConexionMysql _ecm = new SEE_PRISATRO_DA.ClsConexionMysql();
+            GARTALIO_DA.ClstblErrores_DA _erroresSunat_RET = new GARTALIO_DA.ClstblErrores_DA();
+            GARTALIO_DA.ClsQuerys _eq = new GARTALIO_DA.ClsQuerys();
+            GARTALIO_DA.ClsConexionMysql _ecm = new GARTALIO_DA.ClsConexionMysql();
            
 
             try
@@ -766,7 +765,7 @@ namespace ZENDAREL
             }
             catch (Exception)
             {
-                SEE_PRISATRO_DA.Cls_Servicio_Envio_DA _servicioDa = new SEE_PRISATRO_DA.Cls_Servicio_Envio_DA();
+                GARTALIO_DA.Cls_Servicio_Envio_DA _servicioDa = new GARTALIO_DA.Cls_Servicio_Envio_DA();
                 result = false;
             }
             return result;

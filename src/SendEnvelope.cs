@@ -6,7 +6,6 @@ using System.Net;
 using System.Xml;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Security;
-using Microsoft.Web.Services2.Security.Tokens;
 using Microsoft.Web.Services2.Addressing;
 using System.Collections.Generic;
 using log4net;

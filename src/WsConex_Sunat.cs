@@ -2,8 +2,6 @@ using Ionic.Zip;
 using log4net;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Security;
-using Microsoft.Web.Services2.Security.Tokens;
-using Microsoft.Web.Services2.Security.X509;
 using GARTALIO_APIs;
 using GARTALIO_BE;
 using GARTALIO_BE_Apis;
