@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using NVelocity.Context;
@@ -66,7 +67,7 @@ namespace NVelocity
         {
             public string Raiz;
             public List<string> Miembros = new List<string>();
-            public List<bool> EsMetodo = new List<bool>();
+            public List<List<Expresion>> Argumentos = new List<List<Expresion>>();
             public bool Silenciosa;
             public string Original;
 
@@ -74,7 +75,7 @@ namespace NVelocity
             {
                 object valor = ambito.Obtener(Raiz);
                 for (int i = 0; i < Miembros.Count && valor != null; i++)
-                    valor = Miembro(valor, Miembros[i], EsMetodo[i]);
+                    valor = Miembro(valor, Miembros[i], Argumentos[i] == null ? null : Argumentos[i].Select(a => a.Evaluar(ambito)).ToArray());
                 return valor;
             }
 
@@ -87,15 +88,31 @@ namespace NVelocity
                     writer.Write(ATexto(valor));
             }
 
-            private static object Miembro(object objeto, string nombre, bool esMetodo)
+            /// <summary>
+            /// A property, field or dictionary key of the object, or the result of its method
+            /// when argumentos is not null; a Type gives its static members.
+            /// </summary>
+            private static object Miembro(object objeto, string nombre, object[] argumentos)
             {
                 Type tipo = objeto as Type ?? objeto.GetType();
                 object destino = objeto is Type ? null : objeto;
                 BindingFlags flags = BindingFlags.Public | BindingFlags.IgnoreCase | (destino == null ? BindingFlags.Static : BindingFlags.Instance);
-                if (esMetodo)
+                if (argumentos != null)
                 {
-                    MethodInfo metodo = tipo.GetMethod(nombre, flags, null, Type.EmptyTypes, null);
-                    return metodo == null ? null : metodo.Invoke(destino, null);
+                    foreach (MethodInfo metodo in tipo.GetMethods(flags).Where(m => string.Equals(m.Name, nombre, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        ParameterInfo[] parametros = metodo.GetParameters();
+                        if (parametros.Length != argumentos.Length) continue;
+                        try
+                        {
+                            object[] valores = parametros.Select((pi, i) => argumentos[i] == null || pi.ParameterType.IsInstanceOfType(argumentos[i]) ? argumentos[i]
+                                : Convert.ChangeType(argumentos[i], pi.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+                            return metodo.Invoke(destino, valores);
+                        }
+                        catch (InvalidCastException) { }
+                        catch (FormatException) { }
+                    }
+                    return null;
                 }
                 PropertyInfo propiedad = tipo.GetProperty(nombre, flags);
                 if (propiedad != null && propiedad.GetIndexParameters().Length == 0) return propiedad.GetValue(destino, null);
@@ -208,7 +225,9 @@ namespace NVelocity
         {
             if (valor == null) return false;
             if (valor is bool) return (bool)valor;
-            return true;
+            if (valor is string) return ((string)valor).Length > 0;
+            ICollection coleccion = valor as ICollection;
+            return coleccion == null || coleccion.Count > 0;
         }
 
         private static string ATexto(object valor)
@@ -422,7 +441,7 @@ namespace NVelocity
             }
 
             /// <summary>
-            /// Reads $name, $!name, ${name}, $!{name} with .Member and .Method() parts; returns null,
+            /// Reads $name, $!name, ${name}, $!{name} with .Member and .Method(arguments) parts; returns null,
             /// leaving pos where it was, when the text there is no reference.
             /// </summary>
             private Referencia LeerReferencia(ref int pos)
@@ -441,9 +460,18 @@ namespace NVelocity
                 {
                     p++;
                     referencia.Miembros.Add(Identificador(ref p));
-                    bool metodo = p + 1 < _texto.Length && _texto[p] == '(' && _texto[p + 1] == ')';
-                    if (metodo) p += 2;
-                    referencia.EsMetodo.Add(metodo);
+                    List<Expresion> argumentos = null;
+                    if (p < _texto.Length && _texto[p] == '(')
+                    {
+                        p++;
+                        argumentos = new List<Expresion>();
+                        while (!Sigue(ref p, ")"))
+                        {
+                            if (argumentos.Count > 0) Esperar(ref p, ",");
+                            argumentos.Add(LeerUnario(ref p));
+                        }
+                    }
+                    referencia.Argumentos.Add(argumentos);
                 }
                 if (llaves)
                 {
