@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GARTALIO_BE;
 using MySqlConnector;
@@ -19,7 +20,6 @@ namespace Gartalio.Tests
     /// </summary>
     public static class Entorno
     {
-        public const string Ruc = "20100066603";
         public static readonly string Raiz = BuscarRaiz();
         public static readonly string Carpeta = Path.Combine(Path.GetTempPath(), "gartalio-pruebas-" + Guid.NewGuid().ToString("N"));
         public static readonly string Almacen = Path.Combine(Carpeta, "almacen");
@@ -44,6 +44,15 @@ namespace Gartalio.Tests
         public static string Datos(string archivo)
         {
             return Path.Combine(Raiz, "tests", "Gartalio.Tests", "data", archivo);
+        }
+
+        /// <summary>
+        /// The RUC of a client: each client of the tests is another issuer, since the names of its
+        /// summaries and voidings (RUC, date and a correlative of the client) must not repeat.
+        /// </summary>
+        public static string RucDe(string cliente)
+        {
+            return "20" + Regex.Replace(cliente, "[^0-9]", "").PadLeft(9, '0');
         }
 
         /// <summary>A number no other test of this run or of an earlier run has used.</summary>
@@ -84,7 +93,7 @@ namespace Gartalio.Tests
                 VServiceCDR = Url("/billConsultService"),
                 WsUrlServiceBillGR = Url("/guias/billService"),
                 WsUrlServiceBillRet1 = Url("/otroscpe/billService"),
-                VUsernameWS = Ruc + "MODDATOS",
+                VUsernameWS = "MODDATOS",
                 VPasswordWS = "moddatos",
                 VFlagHomologacion = "1",
                 Vflagnumintentos = "3"
@@ -134,6 +143,7 @@ namespace Gartalio.Tests
         /// <summary>A document row and the header that a caller builds for it.</summary>
         public static FAC_CABECERA NuevoComprobante(string cliente, string tipo, string serie, string fecha = null, string total = "118.00")
         {
+            string Ruc = RucDe(cliente);
             var cabecera = new FAC_CABECERA
             {
                 COD_CLIENTE_EMIS = cliente, NUM_RUC_EMIS = Ruc, NOM_RZN_SOC_EMIS = "EMPRESA DE PRUEBA S.A.C.", TXT_DMCL_FISC_EMIS = "AV. LIMA 123",
@@ -163,10 +173,10 @@ namespace Gartalio.Tests
         }
 
         /// <summary>The folder where the library stores the files of a document of that date.</summary>
-        public static string CarpetaDelDia(string fecha)
+        public static string CarpetaDelDia(string ruc, string fecha)
         {
             DateTime dia = DateTime.Parse(fecha);
-            return Path.Combine(Almacen, Ruc, dia.Year.ToString(), dia.Month.ToString(), dia.Day.ToString());
+            return Path.Combine(Almacen, ruc, dia.Year.ToString(), dia.Month.ToString(), dia.Day.ToString());
         }
     }
 }
