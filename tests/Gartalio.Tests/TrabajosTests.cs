@@ -152,7 +152,7 @@ namespace Gartalio.Tests
         }
 
         [Fact]
-        public void Retencion_SeEnviaYQuedaAceptada()
+        public void Retencion_SeEnviaYQuedaAceptada_SuReenvioSumaUnIntento()
         {
             string cliente = "RET" + Numero(), Ruc = RucDe(cliente);
             var retencion = new FAC_CABECERA_RET_BE
@@ -180,6 +180,11 @@ namespace Gartalio.Tests
             Assert.Equal("102", fila["COD_ESTD_SUNAT"]);
             Assert.Equal("01", fila["EST_PROCESO"]);
             Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(retencion.VDOC_TRIB_PDF_RET, 0, 4));
+
+            new ClsGeneracionXML().GeneracionXmlRET(retencion, relacionados, ref parametros, ref mensaje, ref contenido, "20", retencion.NUM_CPE);
+            fila = Fila("cpe_retencion", retencion.NUM_CPE);
+            Assert.EndsWith("1033", fila["COD_ERROR_SUNAT"].ToString());
+            Assert.Equal(1, Convert.ToInt32(fila["FLAG_NUM_INT"]));
         }
 
         /// <summary>Two receipts left for a summary and the voiding order of a third.</summary>
