@@ -84,13 +84,24 @@ namespace GARTALIO_DA
         #endregion
 
         #region respuesta de la autoridad
+        /// <summary>
+        /// Guarda en la fila numcpe de la tabla el estado y los datos de la respuesta; un estado
+        /// null deja el que tenia.
+        /// </summary>
+        private static bool GuardarRespuesta(string tabla, string estado, string proceso, string resp, string codigo, string ticket,
+            string fecRecep, string horRecep, string fecGene, string horGene, string numcpe)
+        {
+            return ClsConexionMysql.Actualizar("UPDATE " + tabla + " SET COD_ESTD_SUNAT = COALESCE(@estado, COD_ESTD_SUNAT), EST_PROCESO = COALESCE(@proceso, EST_PROCESO), " +
+                "TXT_RESP = @resp, COD_RPTA_ENV_SUNAT = @codigo, TICKET_ID_RECEP_SUNAT = @ticket, FEC_RECEP_DOC_SUNAT = @fecRecep, HOR_RECEP_DOC_SUNAT = @horRecep, " +
+                "FEC_GENE_DOC_SUNAT = @fecGene, HOR_GENE_DOC_SUNAT = @horGene WHERE NUM_CPE = @numcpe",
+                "@estado", estado, "@proceso", proceso, "@resp", resp, "@codigo", codigo, "@ticket", ticket,
+                "@fecRecep", fecRecep, "@horRecep", horRecep, "@fecGene", fecGene, "@horGene", horGene, "@numcpe", numcpe);
+        }
+
         public bool UpdateCabeceraRptaSunat_DA(ref FAC_CABECERA c, string numcpe)
         {
-            return ClsConexionMysql.Actualizar("UPDATE cpe_cabecera SET COD_ESTD_SUNAT = COALESCE(@estado, COD_ESTD_SUNAT), EST_PROCESO = COALESCE(@proceso, EST_PROCESO), TXT_RESP = @resp, " +
-                "COD_RPTA_ENV_SUNAT = @codigo, TICKET_ID_RECEP_SUNAT = @ticket, FEC_RECEP_DOC_SUNAT = @fecRecep, HOR_RECEP_DOC_SUNAT = @horRecep, " +
-                "FEC_GENE_DOC_SUNAT = @fecGene, HOR_GENE_DOC_SUNAT = @horGene WHERE NUM_CPE = @numcpe",
-                "@estado", c.COD_ESTD_SUNAT, "@proceso", c.EST_PROCESO, "@resp", c.TXT_RESP, "@codigo", c.COD_RPTA_ENV_SUNAT, "@ticket", c.TICKET_ID_RECEP_SUNAT,
-                "@fecRecep", c.FEC_RECEP_DOC_SUNAT, "@horRecep", c.HOR_RECEP_DOC_SUNAT, "@fecGene", c.FEC_GENE_DOC_SUNAT, "@horGene", c.HOR_GENE_DOC_SUNAT, "@numcpe", numcpe);
+            return GuardarRespuesta("cpe_cabecera", c.COD_ESTD_SUNAT, c.EST_PROCESO, c.TXT_RESP, c.COD_RPTA_ENV_SUNAT, c.TICKET_ID_RECEP_SUNAT,
+                c.FEC_RECEP_DOC_SUNAT, c.HOR_RECEP_DOC_SUNAT, c.FEC_GENE_DOC_SUNAT, c.HOR_GENE_DOC_SUNAT, numcpe);
         }
 
         public bool UpdateCabeceraRptaSunat2_DA(ref FAC_CABECERA c, string numcpe)
@@ -108,11 +119,8 @@ namespace GARTALIO_DA
 
         public bool UpdateCabeceraRptaSunat_GUIAREMISION_DA(ref FAC_CABECERA_GUIA_REMISION c, string numcpe)
         {
-            return ClsConexionMysql.Actualizar("UPDATE cpe_guia_remision SET COD_ESTD_SUNAT = COALESCE(@estado, COD_ESTD_SUNAT), EST_PROCESO = COALESCE(@proceso, EST_PROCESO), TXT_RESP = @resp, " +
-                "COD_RPTA_ENV_SUNAT = @codigo, TICKET_ID_RECEP_SUNAT = @ticket, FEC_RECEP_DOC_SUNAT = @fecRecep, HOR_RECEP_DOC_SUNAT = @horRecep, " +
-                "FEC_GENE_DOC_SUNAT = @fecGene, HOR_GENE_DOC_SUNAT = @horGene WHERE NUM_CPE = @numcpe",
-                "@estado", c.COD_ESTD_SUNAT, "@proceso", c.EST_PROCESO, "@resp", c.TXT_RESP, "@codigo", c.COD_RPTA_ENV_SUNAT, "@ticket", c.TICKET_ID_RECEP_SUNAT,
-                "@fecRecep", c.FEC_RECEP_DOC_SUNAT, "@horRecep", c.HOR_RECEP_DOC_SUNAT, "@fecGene", c.FEC_GENE_DOC_SUNAT, "@horGene", c.HOR_GENE_DOC_SUNAT, "@numcpe", numcpe);
+            return GuardarRespuesta("cpe_guia_remision", c.COD_ESTD_SUNAT, c.EST_PROCESO, c.TXT_RESP, c.COD_RPTA_ENV_SUNAT, c.TICKET_ID_RECEP_SUNAT,
+                c.FEC_RECEP_DOC_SUNAT, c.HOR_RECEP_DOC_SUNAT, c.FEC_GENE_DOC_SUNAT, c.HOR_GENE_DOC_SUNAT, numcpe);
         }
 
         /// <summary>
@@ -126,11 +134,8 @@ namespace GARTALIO_DA
 
         public bool UpdateCabeceraRptaSunat_RET_DA(ref FAC_CABECERA_RET_BE c, string numcpe)
         {
-            return ClsConexionMysql.Actualizar("UPDATE cpe_retencion SET COD_ESTD_SUNAT = COALESCE(@estado, COD_ESTD_SUNAT), EST_PROCESO = COALESCE(@proceso, EST_PROCESO), TXT_RESP = @resp, " +
-                "COD_RPTA_ENV_SUNAT = @codigo, TICKET_ID_RECEP_SUNAT = @ticket, FEC_RECEP_DOC_SUNAT = @fecRecep, HOR_RECEP_DOC_SUNAT = @horRecep, " +
-                "FEC_GENE_DOC_SUNAT = @fecGene, HOR_GENE_DOC_SUNAT = @horGene WHERE NUM_CPE = @numcpe",
-                "@estado", c.COD_ESTD_SUNAT, "@proceso", c.EST_PROCESO, "@resp", c.TXT_RESP, "@codigo", c.COD_RPTA_ENV_SUNAT, "@ticket", c.TICKET_ID_RECEP_SUNAT,
-                "@fecRecep", c.FEC_RECEP_DOC_SUNAT, "@horRecep", c.HOR_RECEP_DOC_SUNAT, "@fecGene", c.FEC_GENE_DOC_SUNAT, "@horGene", c.HOR_GENE_DOC_SUNAT, "@numcpe", numcpe);
+            return GuardarRespuesta("cpe_retencion", c.COD_ESTD_SUNAT, c.EST_PROCESO, c.TXT_RESP, c.COD_RPTA_ENV_SUNAT, c.TICKET_ID_RECEP_SUNAT,
+                c.FEC_RECEP_DOC_SUNAT, c.HOR_RECEP_DOC_SUNAT, c.FEC_GENE_DOC_SUNAT, c.HOR_GENE_DOC_SUNAT, numcpe);
         }
         #endregion
 
