@@ -56,7 +56,6 @@ namespace GARTALIO_BE
         public string TXT_CORRELATIVO_BAJA { get; set; }
         public string FEC_GENER_BAJA { get; set; }
         public string TXT_COD_COM_BAJA { get; set; }
-        public string TXT_DESC_MTVO_BAJA { get; set; }
         public string DOC_TRIB_XML_ENVIO { get; set; }
         public string DOC_TRIB_XML_RPTA { get; set; }
         public DateTime FEC_ENV_RESUM { get; set; }

@@ -5,7 +5,6 @@ namespace GARTALIO_BE
     /// </summary>
     public class FAC_DET_CABECERA_RET_BE
     {
-        public string NUM_LIN_ITEM { get; set; }
         public string COD_TIP_DOC_REL { get; set; }
         public string TXT_SERIE_REL { get; set; }
         public string TXT_CORRELATIVO_REL { get; set; }

@@ -59,7 +59,7 @@ namespace Gartalio.Tests
             Assert.Equal(2, Cuenta(documento, "//cac:DespatchDocumentReference"));
             Assert.Equal("F001-3", Valor(documento, "//cac:AdditionalDocumentReference/cbc:ID"));
             Assert.Equal("Cuota001", Valor(documento, "//cac:PaymentTerms[2]/cbc:PaymentMeansID"));
-            Assert.Equal(1, Cuenta(documento, "//cac:PrepaidPayment"));
+            Assert.Equal("50.00", Valor(documento, "//cac:PrepaidPayment/cbc:PaidAmount"));
             Assert.Equal(0, Cuenta(documento, "//cbc:TaxInclusiveAmount"));
             Assert.Equal(1, Cuenta(documento, "//ext:ExtensionContent[not(*)]"));
 

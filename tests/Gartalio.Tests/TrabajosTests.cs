@@ -168,7 +168,7 @@ namespace Gartalio.Tests
             });
             var relacionados = new List<FAC_DET_CABECERA_RET_BE>
             {
-                new FAC_DET_CABECERA_RET_BE { NUM_LIN_ITEM = "1", COD_TIP_DOC_REL = "01", TXT_SERIE_REL = "F001", TXT_CORRELATIVO_REL = "10", FEC_EMIS_REL = Hoy,
+                new FAC_DET_CABECERA_RET_BE { COD_TIP_DOC_REL = "01", TXT_SERIE_REL = "F001", TXT_CORRELATIVO_REL = "10", FEC_EMIS_REL = Hoy,
                     MNT_TOT_REL = "1000.00", FEC_PAGO = Hoy, MNT_PAGO = "1000.00", MNT_RET = "30.00", FEC_RET = Hoy, MNT_NETO_PAGADO = "970.00" }
             };
             FAC_PARAMETROS parametros = Parametros();
