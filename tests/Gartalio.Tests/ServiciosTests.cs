@@ -16,13 +16,26 @@ namespace Gartalio.Tests
     /// <summary>WsConex_Sunat and Cls_Consultas_Api against the running stand-in server.</summary>
     public class ServiciosTests
     {
-        /// <summary>Signs and zips a new document as ClsEnvioSunat does and returns the zip's bytes.</summary>
-        private static byte[] Zip(FAC_PARAMETROS parametros, FAC_CABECERA cabecera)
+        /// <summary>Signs and zips the temporary XML of a document as ClsEnvioSunat does and returns the zip's bytes.</summary>
+        private static byte[] Zip(FAC_PARAMETROS parametros, string nombre)
         {
-            string nombre = FirmaTests.DocumentoTemporal(parametros, cabecera), firmado = "";
+            string firmado = "";
             Assert.True(new ClsFirmaDigitalv2().FimaDigitalv2(parametros, nombre, ref firmado));
             Assert.True(new ClsEnvioSunat().ComprimirArchivo(parametros.VRutaTemplateFirmado + nombre + ".XML", parametros.VRutaTemplateFirmado + nombre + ".ZIP"));
             return File.ReadAllBytes(parametros.VRutaTemplateFirmado + nombre + ".ZIP");
+        }
+
+        private static byte[] Zip(FAC_PARAMETROS parametros, FAC_CABECERA cabecera)
+        {
+            return Zip(parametros, FirmaTests.DocumentoTemporal(parametros, cabecera));
+        }
+
+        /// <summary>A new invoice that the stand-in server has registered.</summary>
+        private static FAC_CABECERA Registrada(FAC_PARAMETROS parametros, string cliente)
+        {
+            FAC_CABECERA cabecera = NuevoComprobante(cliente, "01", "F001");
+            Enviar(parametros.VServiceWS, cabecera.NOMBRE_ARCHIVO, Zip(parametros, cabecera), "sendBill", false);
+            return cabecera;
         }
 
         private static Response Enviar(string url, string nombre, byte[] zip, string metodo, bool prico)
@@ -84,12 +97,10 @@ namespace Gartalio.Tests
             string cliente = "WS" + Numero();
             var cabecera = new FAC_CABECERA { NUM_RUC_EMIS = RucDe(cliente), NOM_RZN_SOC_EMIS = "EMPRESA", FEC_EMIS = Hoy, TXT_CORRELATIVO_RESUMEN = "1" };
             var detalles = new List<FAC_DET_RESUMEN> { new FAC_DET_RESUMEN { ESTAD_ITEM = "1", COD_TIP_CPE = "03", TXT_SERIE = "B001", TXT_CORRELATIVO = Numero(), FEC_EMIS = Hoy, MNT_TOT = "10.00" } };
-            string xml = "", nombre = cabecera.NUM_RUC_EMIS + "-RC-" + Hoy.Replace("-", "") + "-1", firmado = "";
+            string xml = "", nombre = cabecera.NUM_RUC_EMIS + "-RC-" + Hoy.Replace("-", "") + "-1";
             Assert.True(new ClsGeneracionXML().GenerarXmlResumenDiario(cabecera, detalles, ref xml, parametros));
             Assert.True(new ClsGeneracionXML().CrearXML(xml, parametros.VRutaTemporal + nombre + ".XML"));
-            Assert.True(new ClsFirmaDigitalv2().FimaDigitalv2(parametros, nombre, ref firmado));
-            Assert.True(new ClsEnvioSunat().ComprimirArchivo(parametros.VRutaTemplateFirmado + nombre + ".XML", parametros.VRutaTemplateFirmado + nombre + ".ZIP"));
-            Response respuesta = Enviar(parametros.VServiceWS, nombre, File.ReadAllBytes(parametros.VRutaTemplateFirmado + nombre + ".ZIP"), "sendSummary", false);
+            Response respuesta = Enviar(parametros.VServiceWS, nombre, Zip(parametros, nombre), "sendSummary", false);
             Assert.False(string.IsNullOrEmpty(respuesta.ticket));
             var estado = new ResponseStatus();
 
@@ -107,8 +118,7 @@ namespace Gartalio.Tests
         public void CdrDeUnComprobante_ElRegistradoDaContenido_ElDesconocido1033()
         {
             FAC_PARAMETROS parametros = Parametros();
-            FAC_CABECERA cabecera = NuevoComprobante("WS" + Numero(), "01", "F001");
-            Enviar(parametros.VServiceWS, cabecera.NOMBRE_ARCHIVO, Zip(parametros, cabecera), "sendBill", false);
+            FAC_CABECERA cabecera = Registrada(parametros, "WS" + Numero());
 
             ResponseStatus estado = WsConex_Sunat.GetStatusCDR(parametros, cabecera.NUM_RUC_EMIS, "01", cabecera.TXT_SERIE, cabecera.TXT_CORRELATIVO, "getStatusCdr");
             Assert.Equal("0", estado.statusCode);
@@ -123,8 +133,7 @@ namespace Gartalio.Tests
         public void ConsultaDeEstado_RegistradoDesconocido_YTokenRechazado()
         {
             FAC_PARAMETROS parametros = Parametros();
-            FAC_CABECERA cabecera = NuevoComprobante("API" + Numero(), "01", "F001");
-            Enviar(parametros.VServiceWS, cabecera.NOMBRE_ARCHIVO, Zip(parametros, cabecera), "sendBill", false);
+            FAC_CABECERA cabecera = Registrada(parametros, "API" + Numero());
 
             RespuestaEstadoDocInterface respuesta = Cls_Consultas_Api.ObtenerEstadoComprobante(Consulta(cabecera));
             Assert.True(respuesta.success);
