@@ -310,10 +310,6 @@ namespace ZENDAREL
                         ClsLog.Debug(string.Format("Respuesa: {0}-{1}-{2}-{3}",
                         oCabeceraGR.TXT_SERIE, oCabeceraGR.TXT_CORRELATIVO, oCabeceraGR.COD_CLIENTE_EMIS, oCabeceraGR.NOM_RZN_SOC_REM));
                         ClsLog.Debug("Fin");
-                        // When the reply carried no XML, response ends as true even though the
-                        // send failed. Callers cannot tell this case apart from success by the
-                        // return value alone.
-                        response = true;
                     }
                 }
             }

@@ -48,6 +48,8 @@ namespace ZENDAREL
             catch (Exception e)
             {
                 Console.WriteLine("Error " + MethodBase.GetCurrentMethod().DeclaringType.Name + " - " + e.Message);
+                // Text that does not load is not sent as an empty or partial envelope.
+                throw;
             }
         }
 
@@ -109,7 +111,7 @@ namespace ZENDAREL
                 node.WriteTo(xmlTextWriter);
                 xmlTextWriter.Close();
                 ms.Close();
-                formatedXMLText = Encoding.Default.GetString(ms.ToArray());
+                formatedXMLText = Encoding.UTF8.GetString(ms.ToArray());
             }
             catch (Exception ex)
             {
@@ -141,8 +143,9 @@ namespace ZENDAREL
         }
 
         /// <summary>
-        /// Returns the parsed reply, or null when nothing usable came back. status is true only for
-        /// HTTP 200, so a SOAP fault returned with 500 is parsed but still leaves status false.
+        /// Returns the parsed reply, or null when nothing usable came back, with the reason in
+        /// error. status is true only for HTTP 200, so a SOAP fault returned with 500 is parsed but
+        /// still leaves status false. Text that does not load as XML throws before anything is sent.
         /// </summary>
         public SoapEnvelope Send(string url, string soapAction, string xmlFile, ref bool status, ref string error)
         {
@@ -201,10 +204,11 @@ namespace ZENDAREL
 
                     rstream.Dispose();
                     string sResult =  Encoding.UTF8.GetString(resultado, 0, resultado.Length);
-                    // Drops any bytes before the envelope, such as multipart or MIME preamble. If
-                    // neither marker is found, IndexOf returns -1 and Substring throws, giving a
-                    // null result.
-                    sResult = sResult.Substring(sResult.StartsWith("<soap") ? sResult.IndexOf("<soap") : sResult.IndexOf("<?xml"));
+                    // Drops any bytes before the envelope, such as multipart or MIME preamble: the
+                    // text starts at the XML declaration or, without one, at the Envelope element
+                    // whatever its prefix.
+                    int inicio = sResult.IndexOf("<?xml");
+                    sResult = sResult.Substring(inicio >= 0 ? inicio : System.Text.RegularExpressions.Regex.Match(sResult, @"<([\w.-]+:)?Envelope[\s>/]").Index);
                     response.LoadXml(sResult);
                 }
                 else
@@ -215,6 +219,7 @@ namespace ZENDAREL
             catch (Exception e)
             {
                 response = null;
+                error = "Error inesperado: " + e.Message;
             }
 
 			if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.OK)

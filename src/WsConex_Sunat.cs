@@ -192,25 +192,29 @@ namespace ZENDAREL
                 }
             }
             // The reply is parsed outside any try block here. A parse exception propagates to the
-            // caller instead of being logged.
-            XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("faultcode");
-            if (elementsByTagName.Count != 0)
+            // caller instead of being logged. When no reply came back, the Response stays unset
+            // and descriptionResult holds the error.
+            if (soapEnvelope != null)
             {
-                response.faultcode = elementsByTagName[0].InnerText.Replace("soap-env-Server.", "");
-                XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("faultstring");
-                response.faultstring = elementsByTagName2[0].InnerText;
-            }
-            else
-            {
-                XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("applicationResponse");
-                if (elementsByTagName3.Count != 0)
+                XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("faultcode");
+                if (elementsByTagName.Count != 0)
                 {
-                    response.applicationResponse = Convert.FromBase64String(elementsByTagName3[0].InnerText);
+                    response.faultcode = elementsByTagName[0].InnerText.Replace("soap-env-Server.", "");
+                    XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("faultstring");
+                    response.faultstring = elementsByTagName2[0].InnerText;
                 }
-                XmlNodeList elementsByTagName4 = soapEnvelope.GetElementsByTagName("ticket");
-                if (elementsByTagName4.Count != 0)
+                else
                 {
-                    response.ticket = elementsByTagName4[0].InnerText;
+                    XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("applicationResponse");
+                    if (elementsByTagName3.Count != 0)
+                    {
+                        response.applicationResponse = Convert.FromBase64String(elementsByTagName3[0].InnerText);
+                    }
+                    XmlNodeList elementsByTagName4 = soapEnvelope.GetElementsByTagName("ticket");
+                    if (elementsByTagName4.Count != 0)
+                    {
+                        response.ticket = elementsByTagName4[0].InnerText;
+                    }
                 }
             }
             return response;
@@ -313,10 +317,12 @@ namespace ZENDAREL
             {
                 ClsLog.Debug("ningun faultcode " + path);
                 byte[] applicationResponse = response.applicationResponse;
-                FileStream fileStream = File.Create(path);
-                fileStream.Write(applicationResponse, 0, applicationResponse.Length);
-                fileStream.Flush();
-                fileStream.Close();
+                using (FileStream fileStream = File.Create(path))
+                {
+                    fileStream.Write(applicationResponse, 0, applicationResponse.Length);
+                    fileStream.Flush();
+                    fileStream.Close();
+                }
                 ClsLog.Debug("Flush close de filestream, el xmloutput.length " + applicationResponse.Length);
                 using (ZipFile zipFile2 = ZipFile.Read(path))
                 {
@@ -437,10 +443,12 @@ namespace ZENDAREL
             try
             {
                 byte[] applicationResponse = response.applicationResponse;
-                FileStream fileStream = File.Create(path);
-                fileStream.Write(applicationResponse, 0, applicationResponse.Length);
-                fileStream.Flush();
-                fileStream.Close();
+                using (FileStream fileStream = File.Create(path))
+                {
+                    fileStream.Write(applicationResponse, 0, applicationResponse.Length);
+                    fileStream.Flush();
+                    fileStream.Close();
+                }
                 using (ZipFile zipFile2 = ZipFile.Read(path))
                 {
                     foreach (ZipEntry current in zipFile2)
@@ -456,12 +464,10 @@ namespace ZENDAREL
                 xmlDocument.XmlResolver = null;
                 xmlDocument.Load(text);
                 XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
+                xmlNamespaceManager.AddNamespace("tns", "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2");
                 xmlNamespaceManager.AddNamespace("cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
                 xmlNamespaceManager.AddNamespace("cbc", "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2");
-                // This path is relative to the document node, with no tns root step. It matches
-                // only if DocumentResponse is the root element; otherwise code and description
-                // keep their incoming values.
-                foreach (XmlNode item in xmlDocument.SelectNodes("cac:DocumentResponse/cac:Response", xmlNamespaceManager))
+                foreach (XmlNode item in xmlDocument.SelectNodes("/tns:ApplicationResponse/cac:DocumentResponse/cac:Response", xmlNamespaceManager))
                 {
                     code = item.SelectSingleNode("cbc:ResponseCode", xmlNamespaceManager).InnerText;
                     description = item.SelectSingleNode("cbc:Description", xmlNamespaceManager).InnerText;
@@ -488,7 +494,7 @@ namespace ZENDAREL
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                _log.Error(ex);
                 return false;
             }
         }

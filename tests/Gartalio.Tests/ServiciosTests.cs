@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using GARTALIO_APIs;
 using GARTALIO_BE;
@@ -60,6 +64,29 @@ namespace Gartalio.Tests
             sistema?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(sistema, null);
         }
 
+        /// <summary>A server on the stand-in server's host, at a free port, that answers one request with the given text.</summary>
+        private static string UnaRespuesta(string texto)
+        {
+            IPAddress host = IPAddress.Parse(new Uri(Url("")).Host);
+            var sonda = new TcpListener(host, 0);
+            sonda.Start();
+            string url = "http://" + host + ":" + ((IPEndPoint)sonda.LocalEndpoint).Port + "/";
+            sonda.Stop();
+            var escucha = new HttpListener();
+            escucha.Prefixes.Add(url);
+            escucha.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext contexto = escucha.GetContext();
+                new StreamReader(contexto.Request.InputStream).ReadToEnd();
+                byte[] bytes = Encoding.UTF8.GetBytes(texto);
+                contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                contexto.Response.Close();
+                escucha.Stop();
+            });
+            return url;
+        }
+
         private static DocumentoInterface Consulta(FAC_CABECERA cabecera)
         {
             return new DocumentoInterface { numRuc = cabecera.NUM_RUC_EMIS, codComp = cabecera.COD_TIP_CPE, numeroSerie = cabecera.TXT_SERIE,
@@ -112,6 +139,12 @@ namespace Gartalio.Tests
             Assert.True(WsConex_Sunat.ObtenerEstadoWsSUNAT(parametros.VServiceWS, "usuario", "clave", "999", ref estado));
             Assert.Equal("soap-env:Client.0127", estado.faultcode);
             Assert.Null(estado.content);
+
+            string sinDeclaracion = UnaRespuesta("<S:Envelope xmlns:S=\"http://schemas.xmlsoap.org/soap/envelope/\"><S:Body><ns2:getStatusResponse xmlns:ns2=\"http://service.sunat.gob.pe\">" +
+                "<status><statusCode>0</statusCode><content>AQID</content></status></ns2:getStatusResponse></S:Body></S:Envelope>");
+            Assert.True(WsConex_Sunat.ObtenerEstadoWsSUNAT(sinDeclaracion, "usuario", "clave", respuesta.ticket, ref estado));
+            Assert.Equal("0", estado.statusCode);
+            Assert.Equal(new byte[] { 1, 2, 3 }, estado.content);
         }
 
         [Fact]
