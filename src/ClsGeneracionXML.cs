@@ -120,11 +120,16 @@ namespace ZENDAREL
 
                 _log.Debug("Inicio, guardar xml/pdf en disco");
                 // The result of building the path is overwritten by the save on the next line, so
-                // only the save result reaches the log.
+                // only the save result reaches the log. Without a path the save fails too, and a
+                // failed save stops the run before the document is sent.
                 blOk = _servicioArchivos.GenerarRutaXMLEnvio_PDF(oCabecera, oCabecera.NOMBRE_ARCHIVO, ref rutadestino, ref nombrearchivo);
                 blOk = _servicioArchivos.GuardarXMLEnvio_PDF(oCabecera, rutadestino, nombrearchivo);
                 _log.DebugFormat("Fin, guardar xml/pdf en disco, tiempo transcurrido: {0}, resultado: {1}", watch.Elapsed, blOk);
                 watch.Reset();
+                if (!blOk)
+                {
+                    throw new InvalidOperationException("Fallo al guardar xml/pdf");
+                }
 
                 // Submission and record updates for each document type. Exceptions thrown inside
                 // it reach the catch below, which deletes the temp files and returns false.
@@ -229,16 +234,19 @@ namespace ZENDAREL
 
                             blOk = _servicioSunat.EnvioSunatt(ref oCabecera, ref oParametros, oCabecera.NOMBRE_ARCHIVO);
 
-                            // Errors from the response update and the flag update are swallowed
-                            // here, so a failed database write after the send does not stop the
-                            // temp-file cleanup below.
+                            // A failed response or flag update stops the run as for the other
+                            // types; GeneracionXml's catch then deletes the temp files.
                             try
                             {
-                                _utilitario.UpdateCabeceraRptaSunat_BL(ref oCabecera);
-                                _utilitario.ActualizarFlagBoletasConResumen_BL(oCabecera.NUM_CPE, "1");
+                                blOk = _utilitario.UpdateCabeceraRptaSunat_BL(ref oCabecera);
+                                blOk = _utilitario.ActualizarFlagBoletasConResumen_BL(oCabecera.NUM_CPE, "1") && blOk;
                             }
                             catch (Exception)
                             {
+                            }
+                            if (!blOk)
+                            {
+                                throw new InvalidOperationException("Fallo en Actualizar Cabecera");
                             }
                         }
                         else
@@ -289,11 +297,15 @@ namespace ZENDAREL
                             blOk = _servicioSunat.EnvioSunatt(ref oCabecera, ref oParametros, oCabecera.NOMBRE_ARCHIVO);
                             try
                             {
-                                _utilitario.UpdateCabeceraRptaSunat_BL(ref oCabecera);
-                                _utilitario.ActualizarFlagBoletasConResumen_BL(oCabecera.NUM_CPE, "1");
+                                blOk = _utilitario.UpdateCabeceraRptaSunat_BL(ref oCabecera);
+                                blOk = _utilitario.ActualizarFlagBoletasConResumen_BL(oCabecera.NUM_CPE, "1") && blOk;
                             }
                             catch (Exception)
                             {
+                            }
+                            if (!blOk)
+                            {
+                                throw new InvalidOperationException("Fallo en Actualizar Cabecera");
                             }
                         }
                         else
@@ -402,14 +414,17 @@ namespace ZENDAREL
 
                 blOk = servicioArchivos.GenerarRutaXML_GuiaRemision_Envio_PDF(oCabecera, nombre_archivo, ref rutadestino, ref nombrearchivo);
                 blOk = servicioArchivos.GuardarXML_GuiaRemision_Envio_PDF(oCabecera, rutadestino, nombrearchivo);
-
+                if (!blOk)
+                {
+                    throw new InvalidOperationException("Fallo al guardar xml/pdf");
+                }
 
                 ClsEnvioSunat servicioSunat = new ClsEnvioSunat();
-                // The result of the send is overwritten by the header update below without being
-                // checked.
+                // The result of the send is only logged: the header update below records the
+                // reply or the fault either way.
                 blOk = servicioSunat.EnvioSunatGuiaRemision(ref oCabecera, ref oParametros, nombre_archivo, pnumcpe);
 
-                ClsLog.Debug("Envio Correctamente a Sunat");
+                ClsLog.Debug(blOk ? "Envio Correctamente a Sunat" : "Fallo el envio a Sunat");
 
 
                 ClsUtil_Class servicioUtilitario = new ClsUtil_Class();
@@ -579,8 +594,8 @@ namespace ZENDAREL
 
         /// <summary>
         /// The content is parsed first, so text that is not well-formed XML fails here before a
-        /// file is created. The file is written indented with the system default encoding, not
-        /// UTF-8.
+        /// file is created. The file is written indented in UTF-8, the encoding the templates
+        /// declare.
         /// </summary>
         public bool CrearXML(string sContenidoXML, string sRutaXML)
         {
@@ -592,12 +607,12 @@ namespace ZENDAREL
 
                 xmlContenido.LoadXml(sContenidoXML);
 
-                XmlTextWriter FicheroXml = new XmlTextWriter(sRutaXML, System.Text.Encoding.Default);
-                FicheroXml.Formatting = System.Xml.Formatting.Indented;
-                xmlContenido.WriteTo(FicheroXml);
-                // If WriteTo throws, the writer is not closed and the file handle stays open until
-                // the object is collected.
-                FicheroXml.Close();
+                using (XmlTextWriter FicheroXml = new XmlTextWriter(sRutaXML, System.Text.Encoding.UTF8))
+                {
+                    FicheroXml.Formatting = System.Xml.Formatting.Indented;
+                    xmlContenido.WriteTo(FicheroXml);
+                    FicheroXml.Close();
+                }
                 blOk = true;
             }
             catch (Exception ex)
@@ -673,15 +688,23 @@ namespace ZENDAREL
                     //PARA EL PDF
                     blOk = servicioArchivos.GenerarRutaXMLEnvio_PDF(lcabecera[count], nombre_archivo, ref rutadestino, ref nombrearchivo);
                     blOk = servicioArchivos.GuardarXMLEnvio_PDF(lcabecera[count], rutadestino, nombrearchivo);
+                    if (!blOk)
+                    {
+                        throw new InvalidOperationException("Fallo al guardar xml");
+                    }
 
                     ClsEnvioSunat servicioSunat = new ClsEnvioSunat();
                     blOk = servicioSunat.EnvioSunatt_Baja(lcabecera[count], oParametros, nombre_archivo);
-                    // The ticket is recorded only when the send succeeds. Either way the temp
-                    // files are deleted afterwards.
+                    // The ticket is recorded only when the send succeeds. A failed send or ticket
+                    // update goes to the catch, which deletes the temp files too.
                     if (blOk)
                     {
                         ClsUtil_Class servicioUtilitario = new ClsUtil_Class();
                         blOk = servicioUtilitario.UpdateTicket_SUNAT_BL(lcabecera[count], tipoCPe, codCli, lcabecera[count].NUM_CPE);
+                    }
+                    if (!blOk)
+                    {
+                        throw new InvalidOperationException("Fallo al Enviar documento hacia Sunat");
                     }
 
                     blOk = BorrarArchivo(rutaTemporal + nombre_archivo + ".xml");
@@ -830,6 +853,10 @@ namespace ZENDAREL
                 Cronometro.Stop();
                 ClsLog.Debug(string.Format("- 3) Finaliza proceso de generacion xml del resumen, tiempo transcurrido: {0} resultado: {1}", Cronometro.Elapsed.ToString(), blOk));
                 Cronometro.Reset();
+                if (!blOk)
+                {
+                    throw new InvalidOperationException("Fallo al guardar xml");
+                }
 
 
                 //pENVIAR A SUNATT
@@ -1008,9 +1035,7 @@ namespace ZENDAREL
                 if (oCabeceraRET.COD_TIP_CPE == "20")
                 {
                     ClsEnvioSunat servicioSunat = new ClsEnvioSunat();
-                    servicioSunat.EnvioSunat_RET(ref oCabeceraRET, ref oParametros, nombre_archivo, pnumcpe);
-                    // This checks the earlier PDF result, because the send's own result is not
-                    // stored.
+                    blOk = servicioSunat.EnvioSunat_RET(ref oCabeceraRET, ref oParametros, nombre_archivo, pnumcpe);
                     if (!blOk)
                     {
                         throw new InvalidOperationException("Fallo al Enviar documento hacia Sunat");
@@ -1079,9 +1104,8 @@ namespace ZENDAREL
                 BorrarArchivo(rutaTemporal + nombre_archivo + ".xml");
                 BorrarArchivo(rutaTemporal + nombre_archivo + ".jpg");
                 BorrarArchivo(rutaTemporal + nombre_archivo + ".html");
-                // The catch returns whatever the PDF delete returns, and msj holds the full
-                // exception text for the caller.
-                blOk = BorrarArchivo(rutaTemporal + nombre_archivo + ".pdf");
+                // The catch returns false, and msj holds the full exception text for the caller.
+                BorrarArchivo(rutaTemporal + nombre_archivo + ".pdf");
                 BorrarArchivo(rutaFirmado + nombre_archivo + ".xml");
 
                 if (oCabeceraRET.TXT_SERIE.Trim().StartsWith("R"))

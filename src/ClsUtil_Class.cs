@@ -80,7 +80,7 @@ namespace ZENDAREL
 
                                 string mensajeRespuesta = ods.Tables["Response"].Rows[0]["Description"].ToString();
                                 if (mensajeRespuesta != null && mensajeRespuesta != "")
-                                    mensajeRespuesta = mensajeRespuesta.Substring(mensajeRespuesta.Length - 17);
+                                    mensajeRespuesta = mensajeRespuesta.Substring(Math.Max(0, mensajeRespuesta.Length - 17));
 
                                 try
                                 {
@@ -274,9 +274,9 @@ namespace ZENDAREL
         {
 
             // Uses the current culture to parse FEC_EMIS, and the query needs dd/MM/yyyy, for
-            // example "30/11/2021".
+            // example "30/11/2021", whatever the culture's date separator.
             DateTime dateEmis = Convert.ToDateTime(ocabecera.FEC_EMIS);
-            String fechaEmis = dateEmis.ToString("dd/MM/yyyy");
+            String fechaEmis = dateEmis.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
             var response = Cls_Consultas_Api.ObtenerEstadoComprobante(new DocumentoInterface
             {
@@ -958,9 +958,8 @@ namespace ZENDAREL
                 {
                     try
                     {
-                        // ocdr can be null, for example on the 666 ticket path. That throws here,
-                        // the empty catch swallows it, and the query below still runs for the
-                        // item.
+                        // On the 666 ticket path ocdr holds no code, so nothing matches here and
+                        // the query below runs for the item.
                         if (codigos_error.Contains(ocdr.ResponseCode))
                         {
                             ClsLog.Debug("El codigo por parte de sunat en 2957 - El comprobante no puede ser dado de baja por exceder el plazo desde su fecha de emision, pasa a rechazado directamente");
@@ -1192,13 +1191,13 @@ namespace ZENDAREL
 
                 foreach (var temp in oCabecera)
                 {
-                    FAC_CDR oCdr = null;
+                    FAC_CDR oCdr = new FAC_CDR();
                     try
                     {//comparar cada cpe en Sunat.
                         ClsUtil_Class _cls = new ClsUtil_Class();
 
                         // A 666 ticket is never sent to the service. The summary is rejected at
-                        // once, and its documents are checked one by one with oCdr still null.
+                        // once, and its documents are checked one by one with an empty oCdr.
                         if (temp.TICKET_ID_RECEP_SUNAT == "666")//API DEVUELVE 666 CUANDO EL TICKET QUE GENERA ES ERRONEO.
                         {
                             ClsLog.Debug(String.Format("ticket_id_recp_sunat = 666, cuando el icket por parte de sunat fue vacio o null, para el num_cpe_resumen {0}", temp.NUM_CPE));

@@ -66,6 +66,12 @@ namespace Gartalio.Tests
             return ConfigurationManager.AppSettings["sunat_url_base"] + ruta;
         }
 
+        /// <summary>The address of a service on the stand-in server's host at a port where nothing listens.</summary>
+        public static string SinServicio(string ruta)
+        {
+            return new UriBuilder(Url(ruta)) { Port = 1 }.Uri.ToString();
+        }
+
         public static FAC_PARAMETROS Parametros()
         {
             return new FAC_PARAMETROS

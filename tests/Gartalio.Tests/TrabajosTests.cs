@@ -41,10 +41,10 @@ namespace Gartalio.Tests
             return orden;
         }
 
-        private static bool EnviarBaja(FAC_CABECERA orden)
+        private static bool EnviarBaja(FAC_CABECERA orden, FAC_PARAMETROS parametros = null)
         {
             var detalle = new FAC_DET_BAJA { COD_TIP_CPE = orden.COD_TIP_CPE, TXT_SERIE = orden.TXT_SERIE, TXT_CORRELATIVO = orden.TXT_CORRELATIVO, TXT_DESC_MTVO_BAJA = "ERROR EN EL RUC" };
-            return new ClsGeneracionXML().GeneracionXmlbaja(orden, new List<FAC_DET_BAJA> { detalle }, new List<FAC_CABECERA> { orden }, Parametros(), "01", Hoy, orden.COD_CLIENTE_EMIS);
+            return new ClsGeneracionXML().GeneracionXmlbaja(orden, new List<FAC_DET_BAJA> { detalle }, new List<FAC_CABECERA> { orden }, parametros ?? Parametros(), "01", Hoy, orden.COD_CLIENTE_EMIS);
         }
 
         private static bool ConsultarBaja(FAC_CABECERA orden, FAC_CABECERA factura)
@@ -70,6 +70,11 @@ namespace Gartalio.Tests
             Assert.True(Generar(cabecera));
             Assert.Equal("1033", Documento(cabecera.NUM_CPE)["COD_ERROR_SUNAT"]);
             Estado(cabecera.NUM_CPE, "102", "01");
+
+            FAC_CABECERA sinCopia = NuevoComprobante("FAC" + Numero(), "01", "F001");
+            Directory.CreateDirectory(Path.Combine(CarpetaDelDia(sinCopia.NUM_RUC_EMIS, sinCopia.FEC_EMIS), sinCopia.NOMBRE_ARCHIVO + ".XML"));
+            Assert.False(Generar(sinCopia));
+            Assert.Equal(DBNull.Value, Documento(sinCopia.NUM_CPE)["COD_RPTA_ENV_SUNAT"]);
         }
 
         [Fact]
@@ -149,10 +154,16 @@ namespace Gartalio.Tests
             Assert.Equal("102", fila["COD_ESTD_SUNAT"]);
             Assert.Equal("0", fila["COD_RPTA_ENV_SUNAT"]);
             Assert.True(File.Exists(Path.Combine(CarpetaDelDia(Ruc, Hoy), guia.NOMBRE_ARCHIVO + "-R.XML")));
+
+            FAC_PARAMETROS parametros = Parametros();
+            string xml = "";
+            Assert.True(new ClsGeneracionXML().GenerarContenidoXmlGuiaRemision(guia, lineas, parametros, ref xml, "09"));
+            Assert.True(new ClsGeneracionXML().CrearXML(xml, parametros.VRutaTemporal + guia.NOMBRE_ARCHIVO + ".XML"));
+            Assert.True(new ClsFirmaDigitalv2().FimaDigitalv2(parametros, guia.NOMBRE_ARCHIVO, ref xml));
+            Assert.False(new ClsEnvioSunat().EnvioSunatGuiaRemision(ref guia, ref parametros, guia.NOMBRE_ARCHIVO, numcpe));
         }
 
-        [Fact]
-        public void Retencion_SeEnviaYQuedaAceptada_SuReenvioSumaUnIntento()
+        private static FAC_CABECERA_RET_BE NuevaRetencion(out List<FAC_DET_CABECERA_RET_BE> relacionados)
         {
             string cliente = "RET" + Numero(), Ruc = RucDe(cliente);
             var retencion = new FAC_CABECERA_RET_BE
@@ -166,11 +177,19 @@ namespace Gartalio.Tests
             {
                 { "COD_CLIENTE_EMIS", retencion.COD_CLIENTE_EMIS }, { "NUM_RUC_EMIS", Ruc }, { "TXT_SERIE", "R001" }, { "TXT_CORRELATIVO", retencion.TXT_CORRELATIVO }, { "FEC_EMIS", Hoy }
             });
-            var relacionados = new List<FAC_DET_CABECERA_RET_BE>
+            relacionados = new List<FAC_DET_CABECERA_RET_BE>
             {
                 new FAC_DET_CABECERA_RET_BE { COD_TIP_DOC_REL = "01", TXT_SERIE_REL = "F001", TXT_CORRELATIVO_REL = "10", FEC_EMIS_REL = Hoy,
                     MNT_TOT_REL = "1000.00", FEC_PAGO = Hoy, MNT_PAGO = "1000.00", MNT_RET = "30.00", FEC_RET = Hoy, MNT_NETO_PAGADO = "970.00" }
             };
+            return retencion;
+        }
+
+        [Fact]
+        public void Retencion_SeEnviaYQuedaAceptada_SuReenvioSumaUnIntento_SinServicioFalla()
+        {
+            List<FAC_DET_CABECERA_RET_BE> relacionados;
+            FAC_CABECERA_RET_BE retencion = NuevaRetencion(out relacionados);
             FAC_PARAMETROS parametros = Parametros();
             string mensaje = "", contenido = "";
 
@@ -179,12 +198,18 @@ namespace Gartalio.Tests
             var fila = Fila("cpe_retencion", retencion.NUM_CPE);
             Assert.Equal("102", fila["COD_ESTD_SUNAT"]);
             Assert.Equal("01", fila["EST_PROCESO"]);
+            Assert.Equal("0", fila["COD_ERROR_SUNAT"]);
             Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(retencion.VDOC_TRIB_PDF_RET, 0, 4));
 
             new ClsGeneracionXML().GeneracionXmlRET(retencion, relacionados, ref parametros, ref mensaje, ref contenido, "20", retencion.NUM_CPE);
             fila = Fila("cpe_retencion", retencion.NUM_CPE);
             Assert.EndsWith("1033", fila["COD_ERROR_SUNAT"].ToString());
             Assert.Equal(1, Convert.ToInt32(fila["FLAG_NUM_INT"]));
+
+            FAC_CABECERA_RET_BE sinServicio = NuevaRetencion(out relacionados);
+            parametros.WsUrlServiceBillRet1 = SinServicio("/otroscpe/billService");
+            Assert.False(new ClsGeneracionXML().GeneracionXmlRET(sinServicio, relacionados, ref parametros, ref mensaje, ref contenido, "20", sinServicio.NUM_CPE));
+            Assert.Equal(1, Convert.ToInt32(Fila("cpe_retencion", sinServicio.NUM_CPE)["FLAG_NUM_INT"]));
         }
 
         /// <summary>Two receipts left for a summary and the voiding order of a third.</summary>
@@ -262,23 +287,28 @@ namespace Gartalio.Tests
             Estado(anulada.NUM_CPE, "105", "01");
             Estado(orden, "102", "01");
 
-            string otroCliente = "TRC" + Numero();
-            FAC_CABECERA enviada = NuevoComprobante(otroCliente, "03", "B004");
+            FAC_CABECERA enviada = NuevoComprobante(cliente, "03", "B004");
             Assert.True(Generar(enviada));
-            FAC_CABECERA desconocida = NuevoComprobante(otroCliente, "03", "B004");
+            FAC_CABECERA desconocida = NuevoComprobante(cliente, "03", "B004");
             string rechazado = Insertar("cpe_cabecera", new Dictionary<string, object>
             {
-                { "COD_CLIENTE_EMIS", otroCliente }, { "NUM_RUC_EMIS", RucDe(otroCliente) }, { "COD_TIP_CPE", "RC" }, { "COD_IDEN_RD", "RC" }, { "FEC_EMIS", Hoy },
-                { "TXT_CORRELATIVO_RESUMEN", "1" }, { "TICKET_ID_RECEP_SUNAT", "666" }
+                { "COD_CLIENTE_EMIS", cliente }, { "NUM_RUC_EMIS", RucDe(cliente) }, { "COD_TIP_CPE", "RC" }, { "COD_IDEN_RD", "RC" }, { "FEC_EMIS", Hoy },
+                { "TXT_CORRELATIVO_RESUMEN", "2" }, { "TICKET_ID_RECEP_SUNAT", "666" }
             });
-            Ejecutar("UPDATE cpe_cabecera SET NUM_CPE_RESUMEN = @r, FLAG_ENVIO_RESUMEN = '1', COD_ESTD_SUNAT = '101' WHERE NUM_CPE IN (@a, @b)",
-                "@r", rechazado, "@a", enviada.NUM_CPE, "@b", desconocida.NUM_CPE);
+            string otraOrden = Insertar("cpe_cabecera", new Dictionary<string, object>
+            {
+                { "COD_CLIENTE_EMIS", cliente }, { "NUM_RUC_EMIS", RucDe(cliente) }, { "COD_TIP_CPE", "03" }, { "TXT_SERIE", "B002" },
+                { "TXT_CORRELATIVO", anulada.TXT_CORRELATIVO }, { "FEC_EMIS", Hoy }, { "MNT_TOT", "118.00" }, { "COD_IDEN_CB", "C" }
+            });
+            Ejecutar("UPDATE cpe_cabecera SET NUM_CPE_RESUMEN = @r, FLAG_ENVIO_RESUMEN = '1', COD_ESTD_SUNAT = '101' WHERE NUM_CPE IN (@a, @b, @c)",
+                "@r", rechazado, "@a", enviada.NUM_CPE, "@b", desconocida.NUM_CPE, "@c", otraOrden);
 
-            new ClsUtil_Class().CosultarTicket_Resum_Util(Parametros(), otroCliente);
+            new ClsUtil_Class().CosultarTicket_Resum_Util(Parametros(), cliente);
 
             Estado(rechazado, "104", "01");
             Estado(enviada.NUM_CPE, "102", "01");
             Assert.Equal("0", Documento(desconocida.NUM_CPE)["FLAG_ENVIO_RESUMEN"]);
+            Estado(otraOrden, "102", "01");
         }
 
         [Fact]
@@ -294,6 +324,12 @@ namespace Gartalio.Tests
             Assert.Equal(orden.TICKET_ID_RECEP_SUNAT, fila["TICKET_ID_RECEP_SUNAT"]);
             Assert.False(string.IsNullOrEmpty(orden.TICKET_ID_RECEP_SUNAT));
             Assert.True(File.Exists(Path.Combine(CarpetaDelDia(orden.NUM_RUC_EMIS, factura.FEC_EMIS), orden.NUM_RUC_EMIS + "-RA-" + Hoy.Replace("-", "") + "-1.XML")));
+
+            FAC_CABECERA sinServicio = OrdenDeBaja("RA" + Numero(), out factura);
+            FAC_PARAMETROS parametros = Parametros();
+            parametros.VServiceWS = SinServicio("/billService");
+            Assert.False(EnviarBaja(sinServicio, parametros));
+            Assert.Equal("9999", Documento(sinServicio.NUM_CPE)["COD_ERROR_SUNAT"]);
         }
 
         [Fact]
