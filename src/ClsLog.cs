@@ -14,8 +14,9 @@ namespace ZENDAREL
             // value other than "true" or "false" throws FormatException.
             if (Convert.ToBoolean(ConfigurationManager.AppSettings["log"]))
             {
-                // Example: 20240105-14:03:07.250.
-                string FechaEvento = DateTime.Today.ToString("yyyyMMdd") + "-" + DateTime.Now.ToString("HH:mm:ss.fff");
+                // Example: 20240105-14:03:07.250. Date and time come from one clock read.
+                DateTime ahora = DateTime.Now;
+                string FechaEvento = ahora.ToString("yyyyMMdd") + "-" + ahora.ToString("HH:mm:ss.fff");
                 // AppendText creates the file when absent but not its folder.
                 using (StreamWriter w = File.AppendText(filename))
                 {

@@ -210,8 +210,7 @@ namespace ZENDAREL
             return bRetorno;
         }
         /// <summary>
-        /// Renders the voiding document. Failures are swallowed without logging, and the caller
-        /// only sees false.
+        /// Renders the voiding document. Failures are logged, and the caller only sees false.
         /// </summary>
         public bool GenerarXmlBajaVelocyty(FAC_CABECERA oCabecera,
                                                FAC_DET_BAJA oDetCabecerabaja,
@@ -243,9 +242,10 @@ namespace ZENDAREL
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 bRetorno = false;           
+                _log.Error(ex);
             }
             return bRetorno;
         }
@@ -287,6 +287,7 @@ namespace ZENDAREL
             {
                 bRetorno = false;
                 ex.ToString();    
+                _log.Error(ex);
             }
             return bRetorno;
         }
@@ -330,6 +331,7 @@ namespace ZENDAREL
             {
                 bRetorno = false;
                 ex.ToString();
+                _log.Error(ex);
             }
             return bRetorno;
         }
@@ -367,9 +369,10 @@ namespace ZENDAREL
                 ContenidoXml = writer.GetStringBuilder().ToString();
                 bRetorno = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 bRetorno = false;
+                _log.Error(ex);
             }
             return bRetorno;
         }

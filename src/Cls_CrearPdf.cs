@@ -157,15 +157,14 @@ namespace ZENDAREL
 
                 vltEngine.Init(props);
                 // If the configured template is missing or fails to merge, the generic template is
-                // used instead. A partial first merge may already have been written to the writer,
-                // and that output is kept.
+                // used instead. Any partial output of the first merge is dropped first.
                 try
                 {
                     vltEngine.GetTemplate(sPlantillaPDF).Merge(context, writer);
                 }
                 catch (Exception)
                 {
-
+                    writer.GetStringBuilder().Clear();
                     vltEngine.GetTemplate("Template_pdf_INTEGRACION-GENERICO.html").Merge(context, writer);
                 }
                 
@@ -318,8 +317,8 @@ namespace ZENDAREL
         }
         /// <summary>
         /// Runs the converter and returns its stdout bytes, or null on a non-zero exit code. stdout
-        /// is drained fully before waiting so the child cannot block on a full pipe. stderr is
-        /// redirected but never read, so heavy stderr output could stall it.
+        /// is drained fully before waiting, and stderr is drained in the background, so the child
+        /// cannot block on a full pipe.
         /// </summary>
         public static Byte[] PrintPdf(string program, string path, string arguments)
         {
@@ -333,6 +332,7 @@ namespace ZENDAREL
             process.StartInfo.WorkingDirectory = path;
             process.StartInfo.Arguments = arguments;
             process.Start();
+            process.BeginErrorReadLine();
 
             var buffer = new Byte[32768];
             Byte[] array;
@@ -394,8 +394,11 @@ namespace ZENDAREL
                 BarcodeWriter write = new BarcodeWriter();
                 write.Format = ZXing.BarcodeFormat.QR_CODE;
                 // 227.6 rounds to 228, so the image is resized to 228x228 pixels.
-                System.Drawing.Bitmap image = new System.Drawing.Bitmap(write.Write(sContenidoCodigoQR), Convert.ToInt16(227.6), Convert.ToInt16(227.6));
-                image.Save(oParametros.VRutaTemporal + (oCabecera.NOMBRE_ARCHIVO) + formatName);
+                using (System.Drawing.Bitmap codigo = write.Write(sContenidoCodigoQR))
+                using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(codigo, Convert.ToInt16(227.6), Convert.ToInt16(227.6)))
+                {
+                    image.Save(oParametros.VRutaTemporal + (oCabecera.NOMBRE_ARCHIVO) + formatName);
+                }
                 bRetorno = true;
                 ClsLog.Debug(bRetorno.ToString());
             }
@@ -417,8 +420,11 @@ namespace ZENDAREL
                 string formatName = ".jpg";
                 BarcodeWriter write = new BarcodeWriter();
                 write.Format = ZXing.BarcodeFormat.QR_CODE;
-                System.Drawing.Bitmap image = new System.Drawing.Bitmap(write.Write(sContenidoCodigoQR), Convert.ToInt16(227.6), Convert.ToInt16(227.6));
-                image.Save(oParametros.VRutaTemporal + (oCabecera.NOMBRE_ARCHIVO) + formatName);
+                using (System.Drawing.Bitmap codigo = write.Write(sContenidoCodigoQR))
+                using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(codigo, Convert.ToInt16(227.6), Convert.ToInt16(227.6)))
+                {
+                    image.Save(oParametros.VRutaTemporal + (oCabecera.NOMBRE_ARCHIVO) + formatName);
+                }
                 bRetorno = true;
                 ClsLog.Debug(bRetorno.ToString());
             }

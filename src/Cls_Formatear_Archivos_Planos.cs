@@ -32,7 +32,7 @@ namespace ZENDAREL
             {
                 if (str!=null && str!="")
                 {
-                    strResul= Regex.Replace(str, @"[^.0-9]", "",
+                    strResul= Regex.Replace(str, @"[^.0-9-]", "",
                                     RegexOptions.None, TimeSpan.FromSeconds(1.5));
                 }
             }

@@ -143,8 +143,7 @@ namespace ZENDAREL
 
         /// <summary>
         /// Existing files are never overwritten: if the XML or PDF is already on disk, the stored
-        /// copy wins. The method still returns true when CrearXML or CrearPDF fail, because their
-        /// false result is ignored.
+        /// copy wins. The method returns false when CrearXML or CrearPDF fail.
         /// </summary>
         public bool GuardarXMLEnvio_PDF(FAC_CABECERA oCabecera, string rutaXMLEnvio, string rutaPDF)
         {
@@ -154,18 +153,18 @@ namespace ZENDAREL
                 //Guardar XML Envio
                 if (oCabecera.DOC_TRIB_XML_ENVIO != "" && oCabecera.DOC_TRIB_XML_ENVIO != null)
                 {
-                    if (!File.Exists(rutaXMLEnvio))
+                    if (!File.Exists(rutaXMLEnvio) && !CrearXML(oCabecera.DOC_TRIB_XML_ENVIO, rutaXMLEnvio))
                     {
-                        CrearXML(oCabecera.DOC_TRIB_XML_ENVIO, rutaXMLEnvio);
+                        throw new IOException("No se guardo el xml " + rutaXMLEnvio);
                     }
                 }
 
                 //Guardar PDF
                 if (oCabecera.DOC_TRIB_PDF != null && oCabecera.DOC_TRIB_PDF.Length > 0)
                 {
-                    if (!File.Exists(rutaPDF))
+                    if (!File.Exists(rutaPDF) && !CrearPDF(oCabecera.DOC_TRIB_PDF, rutaPDF))
                     {
-                        CrearPDF(oCabecera.DOC_TRIB_PDF, rutaPDF);
+                        throw new IOException("No se guardo el pdf " + rutaPDF);
                     }
                 }
                 result = true;
@@ -185,18 +184,18 @@ namespace ZENDAREL
                 //Guardar XML Envio
                 if (oCabecera.DOC_TRIB_XML_ENVIO != "" && oCabecera.DOC_TRIB_XML_ENVIO != null)
                 {
-                    if (!File.Exists(rutaXMLEnvio))
+                    if (!File.Exists(rutaXMLEnvio) && !CrearXML(oCabecera.DOC_TRIB_XML_ENVIO, rutaXMLEnvio))
                     {
-                        CrearXML(oCabecera.DOC_TRIB_XML_ENVIO, rutaXMLEnvio);
+                        throw new IOException("No se guardo el xml " + rutaXMLEnvio);
                     }
                 }
 
                 //Guardar PDF
                 if (oCabecera.DOC_TRIB_PDF != null && oCabecera.DOC_TRIB_PDF.Length > 0)
                 {
-                    if (!File.Exists(rutaPDF))
+                    if (!File.Exists(rutaPDF) && !CrearPDF(oCabecera.DOC_TRIB_PDF, rutaPDF))
                     {
-                        CrearPDF(oCabecera.DOC_TRIB_PDF, rutaPDF);
+                        throw new IOException("No se guardo el pdf " + rutaPDF);
                     }
                 }
                 result = true;
@@ -324,9 +323,10 @@ namespace ZENDAREL
         }
 
         /// <summary>
-        /// Unlike the outgoing files, the reply is always replaced, because it is deleted first and
-        /// then rewritten indented. A null or empty reply leaves any existing file untouched and
-        /// still returns true.
+        /// Unlike the outgoing files, the reply is always replaced, rewritten indented. The new reply
+        /// is written beside the old one first, so a reply that fails to parse or write leaves the
+        /// stored one in place and returns false. A null or empty reply leaves any existing file
+        /// untouched and still returns true.
         /// </summary>
         public bool GuardarXMLRespuesta(FAC_CABECERA oCabecera, string rutaXMLRespuesta)
         {
@@ -336,15 +336,18 @@ namespace ZENDAREL
                 //Guardar XML Respuesta
                 if (oCabecera.DOC_TRIB_XML_RPTA != "" && oCabecera.DOC_TRIB_XML_RPTA != null)
                 {
-                    // Deleting first means a failed rewrite leaves no reply file on disk.
                     if (File.Exists(rutaXMLRespuesta))
                     {
+                        if (!CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta + ".tmp", true))
+                        {
+                            throw new IOException("No se guardo la respuesta " + rutaXMLRespuesta);
+                        }
                         File.Delete(rutaXMLRespuesta);
-                        CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true);
+                        File.Move(rutaXMLRespuesta + ".tmp", rutaXMLRespuesta);
                     }
-                    else
+                    else if (!CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true))
                     {
-                        CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true);
+                        throw new IOException("No se guardo la respuesta " + rutaXMLRespuesta);
                     }
                 }
                 result = true;
@@ -366,12 +369,16 @@ namespace ZENDAREL
                 {
                     if (File.Exists(rutaXMLRespuesta))
                     {
+                        if (!CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta + ".tmp", true))
+                        {
+                            throw new IOException("No se guardo la respuesta " + rutaXMLRespuesta);
+                        }
                         File.Delete(rutaXMLRespuesta);
-                        CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true);
+                        File.Move(rutaXMLRespuesta + ".tmp", rutaXMLRespuesta);
                     }
-                    else
+                    else if (!CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true))
                     {
-                        CrearXML(oCabecera.DOC_TRIB_XML_RPTA, rutaXMLRespuesta, true);
+                        throw new IOException("No se guardo la respuesta " + rutaXMLRespuesta);
                     }
                 }
                 result = true;
@@ -388,8 +395,7 @@ namespace ZENDAREL
         #region "AUXILIARES"
         /// <summary>
         /// Parses the content before creating the file, so invalid XML returns false without
-        /// leaving a file behind. Output uses Encoding.Default, the machine's ANSI code page, not
-        /// the encoding declared in the XML.
+        /// leaving a file behind. Output is UTF-8, the encoding the documents and replies declare.
         /// </summary>
         public static bool CrearXML(string sContenidoXML, string sRutaXML, bool indentado = false)
         {
@@ -402,16 +408,16 @@ namespace ZENDAREL
                 // indented.
                 documento.PreserveWhitespace = true;
                 documento.LoadXml(sContenidoXML);
-                XmlTextWriter writer = new XmlTextWriter(sRutaXML, Encoding.Default);
-                //formato indentado
-                if (indentado)
+                using (XmlTextWriter writer = new XmlTextWriter(sRutaXML, Encoding.UTF8))
                 {
-                    writer.Formatting = Formatting.Indented;
+                    //formato indentado
+                    if (indentado)
+                    {
+                        writer.Formatting = Formatting.Indented;
+                    }
+                    documento.WriteTo(writer);
+                    writer.Close();
                 }
-                documento.WriteTo(writer);
-                // If WriteTo throws, the writer is not closed and the file handle stays open until
-                // finalization.
-                writer.Close();
                 bRpta = true;
             }
             catch (Exception ex)

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using GARTALIO_BE;
 using Xunit;
@@ -25,7 +28,28 @@ namespace Gartalio.Tests
         {
             Assert.Equal("SeñorPérezhijos@mail.com-1", Cls_Formatear_Archivos_Planos.RemoveSpecialCharacters("Señor (Pérez) & hijos, @mail.com-1"));
             Assert.Equal("1234.50", Cls_Formatear_Archivos_Planos.RemoveSpecialCharactersForDecimal("S/ 1,234.50"));
+            Assert.Equal("-1234.50", Cls_Formatear_Archivos_Planos.RemoveSpecialCharactersForDecimal("S/ -1,234.50"));
             Assert.Equal("0.00", Cls_Formatear_Archivos_Planos.RemoveSpecialCharactersForDecimal(null));
+        }
+
+        [Fact]
+        public void RespuestaGuardada_OtraQueNoEsXmlNoLaReemplaza()
+        {
+            string ruta = Path.Combine(Carpeta, "respuesta-" + Numero() + ".XML");
+            var archivos = new Cls_GuardarXML_PDF();
+
+            Assert.True(archivos.GuardarXMLRespuesta(new FAC_CABECERA { DOC_TRIB_XML_RPTA = "<response><code>0</code></response>" }, ruta));
+            Assert.False(archivos.GuardarXMLRespuesta(new FAC_CABECERA { DOC_TRIB_XML_RPTA = "<response><error code='1'>0109-Usuario & clave</error></response>" }, ruta));
+            Assert.Contains("<code>0</code>", File.ReadAllText(ruta));
+        }
+
+        [Fact]
+        public async Task Convertidor_ConMuchaSalidaDeErrores_TerminaYDevuelveSuSalida()
+        {
+            Task<byte[]> conversion = Task.Run(() => Cls_CrearPdf.PrintPdf("/bin/sh", Carpeta, "-c \"head -c 300000 /dev/zero >&2; printf listo\""));
+
+            Assert.Same(conversion, await Task.WhenAny(conversion, Task.Delay(30000)));
+            Assert.Equal("listo", Encoding.ASCII.GetString(await conversion));
         }
 
         [Fact]
