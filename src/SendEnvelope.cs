@@ -42,8 +42,8 @@ namespace ZENDAREL
                 SoapEnvelopeIn.LoadXml(text);
                 // Both the 2004/03 and 2004/08 WS-Addressing namespaces are cleared, since input
                 // may carry either.
-                RemaneElements(SoapEnvelopeIn.Header, AddrNames, "http://schemas.xmlsoap.org/ws/2004/03/addressing");
-                RemaneElements(SoapEnvelopeIn.Header, AddrNames, "http://schemas.xmlsoap.org/ws/2004/08/addressing");
+                RemoveElements(SoapEnvelopeIn.Header, AddrNames, "http://schemas.xmlsoap.org/ws/2004/03/addressing");
+                RemoveElements(SoapEnvelopeIn.Header, AddrNames, "http://schemas.xmlsoap.org/ws/2004/08/addressing");
             }
             catch (Exception e)
             {
@@ -58,7 +58,7 @@ namespace ZENDAREL
         /// because the node list is live. The Parent argument is not used, and the envelope's own
         /// Header is searched instead.
         /// </summary>
-        private bool RemaneElements(XmlElement Parent, string[] Names, string ns)
+        private bool RemoveElements(XmlElement Parent, string[] Names, string ns)
         {
             // Create envelope if the envelope is not yet created
             if (this.SoapEnvelopeIn == null)

@@ -52,27 +52,27 @@ namespace ZENDAREL
             SoapEnvelope soapEnvelope = null;
             SendEnvelope sendEnvelope = new SendEnvelope();
             Response response = new Response();
-            bool retryflag = false;
+            bool respuestaOk = false;
             // The credentials and file fields are left empty here and set through the DOM below.
             // This way XmlDocument escapes characters such as '&' or '<' in the password or file
             // name. The method name, however, is concatenated straight into the markup and must be
             // a valid XML name.
-            string text = "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>\r\n            <SOAP-ENV:Header xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                <wsse:Security soap:mustUnderstand='1' \r\n                    xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                    xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd'>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password Type='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText'></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </SOAP-ENV:Header>\r\n            <soap:Body>\r\n                    <ns2:" + method + " xmlns:ns2='http://service.sunat.gob.pe'><fileName></fileName><contentFile></contentFile></ns2:" + method + "></soap:Body></soap:Envelope>";
+            string textoSobre = "<soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>\r\n            <SOAP-ENV:Header xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                <wsse:Security soap:mustUnderstand='1' \r\n                    xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                    xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd'>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password Type='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText'></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </SOAP-ENV:Header>\r\n            <soap:Body>\r\n                    <ns2:" + method + " xmlns:ns2='http://service.sunat.gob.pe'><fileName></fileName><contentFile></contentFile></ns2:" + method + "></soap:Body></soap:Envelope>";
             // The whole file travels inline as base64, so the request grows by about 4/3. For
             // example, a 30,000-byte zip becomes 40,000 characters.
             string innerText = Convert.ToBase64String(fileContent, 0, fileContent.Length);
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(text);
+            xmlDocument.LoadXml(textoSobre);
             xmlDocument.GetElementsByTagName("wsse:Username")[0].InnerText = username;
             xmlDocument.GetElementsByTagName("wsse:Password")[0].InnerText = password;
             xmlDocument.GetElementsByTagName("fileName")[0].InnerText = filename;
             xmlDocument.GetElementsByTagName("contentFile")[0].InnerText = innerText;
             // The filled-in document is serialised back to text, because Send takes the envelope
             // as a string.
-            text = xmlDocument.InnerXml;
+            textoSobre = xmlDocument.InnerXml;
             try
             {
-                soapEnvelope = sendEnvelope.Send(url, method, text, ref retryflag, ref descriptionResult);
+                soapEnvelope = sendEnvelope.Send(url, method, textoSobre, ref respuestaOk, ref descriptionResult);
             }
             catch (Exception ex)
             {
@@ -94,53 +94,53 @@ namespace ZENDAREL
                 // from faultstring.
                 if (isPrico)
                 {
-                    XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("faultstring");
-                    if (elementsByTagName.Count != 0)
+                    XmlNodeList nodosFault = soapEnvelope.GetElementsByTagName("faultstring");
+                    if (nodosFault.Count != 0)
                     {
                         // Removes the "soap-env-Server." prefix so that only the bare code remains
                         // in faultcode. For example, "soap-env-Server.0306" becomes "0306".
-                        response.faultcode = elementsByTagName[0].InnerText.Replace("soap-env-Server.", "");
+                        response.faultcode = nodosFault[0].InnerText.Replace("soap-env-Server.", "");
                         response.faultstring = soapEnvelope.GetElementsByTagName("message")[0].InnerText;
                     }
                     else
                     {
-                        XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("applicationResponse");
-                        if (elementsByTagName2.Count != 0)
+                        XmlNodeList nodosApplicationResponse = soapEnvelope.GetElementsByTagName("applicationResponse");
+                        if (nodosApplicationResponse.Count != 0)
                         {
                             // applicationResponse holds the zipped acknowledgement as base64. It
                             // is decoded here, and ResponseBillServiceSUNAT writes it out as a
                             // zip.
-                            response.applicationResponse = Convert.FromBase64String(elementsByTagName2[0].InnerText);
+                            response.applicationResponse = Convert.FromBase64String(nodosApplicationResponse[0].InnerText);
                         }
                         // The response can carry a ticket instead of an immediate acknowledgement.
                         // Both are read, and whichever is present is set.
-                        XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("ticket");
-                        if (elementsByTagName3.Count != 0)
+                        XmlNodeList nodosTicket = soapEnvelope.GetElementsByTagName("ticket");
+                        if (nodosTicket.Count != 0)
                         {
-                            response.ticket = elementsByTagName3[0].InnerText;
+                            response.ticket = nodosTicket[0].InnerText;
                         }
                     }
                 }
                 else
                 {
-                    XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("faultcode");
-                    if (elementsByTagName.Count != 0)
+                    XmlNodeList nodosFault = soapEnvelope.GetElementsByTagName("faultcode");
+                    if (nodosFault.Count != 0)
                     {
-                        response.faultcode = elementsByTagName[0].InnerText.Replace("soap-env-Server.", "");
-                        XmlNodeList elementsByTagName4 = soapEnvelope.GetElementsByTagName("faultstring");
-                        response.faultstring = elementsByTagName4[0].InnerText;
+                        response.faultcode = nodosFault[0].InnerText.Replace("soap-env-Server.", "");
+                        XmlNodeList nodosFaultstring = soapEnvelope.GetElementsByTagName("faultstring");
+                        response.faultstring = nodosFaultstring[0].InnerText;
                     }
                     else
                     {
-                        XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("applicationResponse");
-                        if (elementsByTagName2.Count != 0)
+                        XmlNodeList nodosApplicationResponse = soapEnvelope.GetElementsByTagName("applicationResponse");
+                        if (nodosApplicationResponse.Count != 0)
                         {
-                            response.applicationResponse = Convert.FromBase64String(elementsByTagName2[0].InnerText);
+                            response.applicationResponse = Convert.FromBase64String(nodosApplicationResponse[0].InnerText);
                         }
-                        XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("ticket");
-                        if (elementsByTagName3.Count != 0)
+                        XmlNodeList nodosTicket = soapEnvelope.GetElementsByTagName("ticket");
+                        if (nodosTicket.Count != 0)
                         {
-                            response.ticket = elementsByTagName3[0].InnerText;
+                            response.ticket = nodosTicket[0].InnerText;
                         }
                     }
                 }
@@ -163,19 +163,19 @@ namespace ZENDAREL
             SoapEnvelope soapEnvelope = null;
             SendEnvelope sendEnvelope = new SendEnvelope();
             Response response = new Response();
-            bool retryflag = false;
-            string text = "\r\n            <soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"\r\n            xmlns:ser=\"http://service.sunat.gob.pe\"\r\n            xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\">\r\n            <soapenv:Header>\r\n                <wsse:Security>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </soapenv:Header>\r\n            <soapenv:Body>  \r\n                <ser:" + method + "><fileName></fileName><contentFile></contentFile></ser:" + method + "></soapenv:Body></soapenv:Envelope>";
+            bool respuestaOk = false;
+            string textoSobre = "\r\n            <soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\"\r\n            xmlns:ser=\"http://service.sunat.gob.pe\"\r\n            xmlns:wsse=\"http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd\">\r\n            <soapenv:Header>\r\n                <wsse:Security>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </soapenv:Header>\r\n            <soapenv:Body>  \r\n                <ser:" + method + "><fileName></fileName><contentFile></contentFile></ser:" + method + "></soapenv:Body></soapenv:Envelope>";
             string innerText = Convert.ToBase64String(fileContent, 0, fileContent.Length);
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(text);
+            xmlDocument.LoadXml(textoSobre);
             xmlDocument.GetElementsByTagName("wsse:Username")[0].InnerText = username;
             xmlDocument.GetElementsByTagName("wsse:Password")[0].InnerText = password;
             xmlDocument.GetElementsByTagName("fileName")[0].InnerText = filename;
             xmlDocument.GetElementsByTagName("contentFile")[0].InnerText = innerText;
-            text = xmlDocument.InnerXml;
+            textoSobre = xmlDocument.InnerXml;
             try
             {
-                soapEnvelope = sendEnvelope.Send(url, method, text, ref retryflag, ref descriptionResult);
+                soapEnvelope = sendEnvelope.Send(url, method, textoSobre, ref respuestaOk, ref descriptionResult);
                 // Runs only if Send did not throw. The status update happens before the reply is
                 // inspected for a fault.
                 new Cls_Servicio_Envio_DA().ActualizarEstadoDocumentoRETDA(oCabeceraRET.NUM_CPE);
@@ -196,24 +196,24 @@ namespace ZENDAREL
             // and descriptionResult holds the error.
             if (soapEnvelope != null)
             {
-                XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("faultcode");
-                if (elementsByTagName.Count != 0)
+                XmlNodeList nodosFaultcode = soapEnvelope.GetElementsByTagName("faultcode");
+                if (nodosFaultcode.Count != 0)
                 {
-                    response.faultcode = elementsByTagName[0].InnerText.Replace("soap-env-Server.", "");
-                    XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("faultstring");
-                    response.faultstring = elementsByTagName2[0].InnerText;
+                    response.faultcode = nodosFaultcode[0].InnerText.Replace("soap-env-Server.", "");
+                    XmlNodeList nodosFaultstring = soapEnvelope.GetElementsByTagName("faultstring");
+                    response.faultstring = nodosFaultstring[0].InnerText;
                 }
                 else
                 {
-                    XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("applicationResponse");
-                    if (elementsByTagName3.Count != 0)
+                    XmlNodeList nodosApplicationResponse = soapEnvelope.GetElementsByTagName("applicationResponse");
+                    if (nodosApplicationResponse.Count != 0)
                     {
-                        response.applicationResponse = Convert.FromBase64String(elementsByTagName3[0].InnerText);
+                        response.applicationResponse = Convert.FromBase64String(nodosApplicationResponse[0].InnerText);
                     }
-                    XmlNodeList elementsByTagName4 = soapEnvelope.GetElementsByTagName("ticket");
-                    if (elementsByTagName4.Count != 0)
+                    XmlNodeList nodosTicket = soapEnvelope.GetElementsByTagName("ticket");
+                    if (nodosTicket.Count != 0)
                     {
-                        response.ticket = elementsByTagName4[0].InnerText;
+                        response.ticket = nodosTicket[0].InnerText;
                     }
                 }
             }
@@ -236,40 +236,39 @@ namespace ZENDAREL
                 string descriptionResult = "";
                 SoapEnvelope soapEnvelope = null;
                 SendEnvelope sendEnvelope = new SendEnvelope();
-                bool retryflag = false;
-                string text = "\r\n                <soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                    <SOAP-ENV:Header xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                        <wsse:Security xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                            xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd' soap:mustUnderstand='1'>\r\n                            <wsse:UsernameToken wsu:Id='UsernameToken-c175cdb9-9a32-4291-b8c7-85dff8107561'>\r\n                                <wsse:Username></wsse:Username>\r\n                                <wsse:Password Type='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText'></wsse:Password>\r\n                            </wsse:UsernameToken>\r\n                        </wsse:Security>\r\n                    </SOAP-ENV:Header>\r\n                    <soap:Body>\r\n                        <ns2:getStatus xmlns:ns2='http://service.sunat.gob.pe'>\r\n                            <ticket></ticket>\r\n                        </ns2:getStatus>\r\n                    </soap:Body>\r\n                </soap:Envelope>";
+                bool respuestaOk = false;
+                string textoSobre = "\r\n                <soap:Envelope xmlns:soap='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                    <SOAP-ENV:Header xmlns:SOAP-ENV='http://schemas.xmlsoap.org/soap/envelope/'>\r\n                        <wsse:Security xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                            xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd' soap:mustUnderstand='1'>\r\n                            <wsse:UsernameToken wsu:Id='UsernameToken-c175cdb9-9a32-4291-b8c7-85dff8107561'>\r\n                                <wsse:Username></wsse:Username>\r\n                                <wsse:Password Type='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordText'></wsse:Password>\r\n                            </wsse:UsernameToken>\r\n                        </wsse:Security>\r\n                    </SOAP-ENV:Header>\r\n                    <soap:Body>\r\n                        <ns2:getStatus xmlns:ns2='http://service.sunat.gob.pe'>\r\n                            <ticket></ticket>\r\n                        </ns2:getStatus>\r\n                    </soap:Body>\r\n                </soap:Envelope>";
                 XmlDocument xmlDocument = new XmlDocument();
-                xmlDocument.LoadXml(text);
-                _ = xmlDocument.DocumentElement;
+                xmlDocument.LoadXml(textoSobre);
                 xmlDocument.GetElementsByTagName("wsse:Username")[0].InnerText = sUsername;
                 xmlDocument.GetElementsByTagName("wsse:Password")[0].InnerText = sPassword;
                 xmlDocument.GetElementsByTagName("ticket")[0].InnerText = sTicket;
-                text = xmlDocument.InnerXml;
-                soapEnvelope = sendEnvelope.Send(sURL, operation, text, ref retryflag, ref descriptionResult);
-                XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("content");
-                XmlNodeList elementsByTagName2 = soapEnvelope.GetElementsByTagName("statusCode");
-                if (elementsByTagName.Count != 0)
+                textoSobre = xmlDocument.InnerXml;
+                soapEnvelope = sendEnvelope.Send(sURL, operation, textoSobre, ref respuestaOk, ref descriptionResult);
+                XmlNodeList nodosContent = soapEnvelope.GetElementsByTagName("content");
+                XmlNodeList nodosStatusCode = soapEnvelope.GetElementsByTagName("statusCode");
+                if (nodosContent.Count != 0)
                 {
                     // description receives the raw base64 text of content, not a readable message.
                     // content holds the decoded bytes.
-                    oResponseStatus.content = Convert.FromBase64String(elementsByTagName[0].InnerText);
-                    oResponseStatus.description = elementsByTagName[0].InnerText;
+                    oResponseStatus.content = Convert.FromBase64String(nodosContent[0].InnerText);
+                    oResponseStatus.description = nodosContent[0].InnerText;
                 }
-                if (elementsByTagName2.Count != 0)
+                if (nodosStatusCode.Count != 0)
                 {
-                    oResponseStatus.statusCode = elementsByTagName2[0].InnerText;
+                    oResponseStatus.statusCode = nodosStatusCode[0].InnerText;
                 }
-                XmlNodeList elementsByTagName3 = soapEnvelope.GetElementsByTagName("faultcode");
-                XmlNodeList elementsByTagName4 = soapEnvelope.GetElementsByTagName("faultstring");
+                XmlNodeList nodosFaultcode = soapEnvelope.GetElementsByTagName("faultcode");
+                XmlNodeList nodosFaultstring = soapEnvelope.GetElementsByTagName("faultstring");
                 // Fault fields are read independently of content and statusCode, so a reply may
                 // fill both groups.
-                if (elementsByTagName3.Count != 0)
+                if (nodosFaultcode.Count != 0)
                 {
-                    oResponseStatus.faultcode = elementsByTagName3[0].InnerText;
+                    oResponseStatus.faultcode = nodosFaultcode[0].InnerText;
                 }
-                if (elementsByTagName4.Count != 0)
+                if (nodosFaultstring.Count != 0)
                 {
-                    oResponseStatus.faultstring = elementsByTagName4[0].InnerText;
+                    oResponseStatus.faultstring = nodosFaultstring[0].InnerText;
                 }
                 if (soapEnvelope != null)
                 {
@@ -293,16 +292,16 @@ namespace ZENDAREL
         public static bool ResponseBillServiceSUNAT(Response response, string localPath, string filename, ref string xmlCdr, ref string code, ref string description)
         {
             string path = localPath + "R-" + filename + ".zip";
-            string text = localPath + "R-" + filename + ".xml";
+            string rutaXml = localPath + "R-" + filename + ".xml";
             // Earlier output is removed first. Otherwise Load could read a stale XML when the new
             // zip does not contain "R-<filename>.xml".
             if (File.Exists(path))
             {
                 File.Delete(path);
             }
-            if (File.Exists(text))
+            if (File.Exists(rutaXml))
             {
-                File.Delete(text);
+                File.Delete(rutaXml);
             }
             // A fault short-circuits the method, so no file is written and xmlCdr is left
             // unchanged.
@@ -324,10 +323,10 @@ namespace ZENDAREL
                     fileStream.Close();
                 }
                 ClsLog.Debug("Flush close de filestream, el xmloutput.length " + applicationResponse.Length);
-                using (ZipFile zipFile2 = ZipFile.Read(path))
+                using (ZipFile zipFile = ZipFile.Read(path))
                 {
                     ClsLog.Debug("Extract zip");
-                    foreach (ZipEntry current in zipFile2)
+                    foreach (ZipEntry current in zipFile)
                     {
                         // Entries that would land outside localPath are skipped instead of
                         // extracted.
@@ -344,8 +343,8 @@ namespace ZENDAREL
                 xmlDocument.XmlResolver = null;
                 // This assumes the zip contains an entry named exactly "R-<filename>.xml" at its
                 // root. If it does not, Load throws and the method returns false.
-                xmlDocument.Load(text);
-                ClsLog.Debug("xmldocument load " + text);
+                xmlDocument.Load(rutaXml);
+                ClsLog.Debug("xmldocument load " + rutaXml);
                 XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
                 xmlNamespaceManager.AddNamespace("tns", "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2");
                 xmlNamespaceManager.AddNamespace("cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
@@ -360,50 +359,44 @@ namespace ZENDAREL
                     description = item.SelectSingleNode("cbc:Description", xmlNamespaceManager).InnerText;
                     ClsLog.Debug("Descripcion " + description);
                 }
-                int num = 0;
-                string text2 = "";
-                XmlNamespaceManager xmlNamespaceManager2 = new XmlNamespaceManager(xmlDocument.NameTable);
-                xmlNamespaceManager2.AddNamespace("tns", "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2");
-                xmlNamespaceManager2.AddNamespace("cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
-                xmlNamespaceManager2.AddNamespace("cbc", "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2");
-                xmlNamespaceManager2.AddNamespace("ext", "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2");
-                xmlNamespaceManager2.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
-                XmlNodeList xmlNodeList = xmlDocument.SelectNodes("/tns:ApplicationResponse/cbc:Note", xmlNamespaceManager2);
-                XmlNodeList xmlNodeList2 = xmlDocument.SelectNodes("/tns:ApplicationResponse/cac:DocumentResponse/cac:Response/cac:Status", xmlNamespaceManager);
-                foreach (XmlNode item2 in xmlNodeList)
+                int cantidadNotas = 0;
+                string notas = "";
+                XmlNodeList nodosNota = xmlDocument.SelectNodes("/tns:ApplicationResponse/cbc:Note", xmlNamespaceManager);
+                XmlNodeList nodosEstado = xmlDocument.SelectNodes("/tns:ApplicationResponse/cac:DocumentResponse/cac:Response/cac:Status", xmlNamespaceManager);
+                foreach (XmlNode nota in nodosNota)
                 {
-                    text2 = text2 + item2.InnerText + "|";
-                    num++;
+                    notas = notas + nota.InnerText + "|";
+                    cantidadNotas++;
                 }
                 // Any Note element overrides the response code with "9000". The only exception is
-                // exactly two notes matching a fixed text pair, which gives "0". text2 joins the
+                // exactly two notes matching a fixed text pair, which gives "0". notas joins the
                 // notes with a trailing "|", for example "a|b|".
-                if (num > 0)
+                if (cantidadNotas > 0)
                 {
                     code = "9000";
-                    if (xmlNodeList.Count == 2 && text2 == "Nubefact DEMO|ESTE DOCUMENTO NO TIENE VALIDEZ LEGAL|")
+                    if (nodosNota.Count == 2 && notas == "Nubefact DEMO|ESTE DOCUMENTO NO TIENE VALIDEZ LEGAL|")
                     {
                         code = "0";
                     }
-                    ClsLog.Debug("Message nodeNotes " + text2);
+                    ClsLog.Debug("Message nodeNotes " + notas);
                 }
                 // The status reason codes can override code again, and they are checked after the
                 // notes so they take precedence. If there are exactly two Status entries and the
                 // one being examined has "0000", the loop stops with code unchanged. Otherwise the
                 // first reason code other than "0000" or "0001" becomes the code.
-                if (xmlNodeList2.Count > 0)
+                if (nodosEstado.Count > 0)
                 {
-                    foreach (XmlNode item3 in xmlNodeList2)
+                    foreach (XmlNode estado in nodosEstado)
                     {
-                        string innerText = item3.SelectSingleNode("cbc:StatusReasonCode", xmlNamespaceManager).InnerText;
-                        string innerText2 = item3.SelectSingleNode("cbc:StatusReason", xmlNamespaceManager).InnerText;
-                        if (xmlNodeList2.Count == 2 && innerText == "0000")
+                        string codigoMotivo = estado.SelectSingleNode("cbc:StatusReasonCode", xmlNamespaceManager).InnerText;
+                        string motivo = estado.SelectSingleNode("cbc:StatusReason", xmlNamespaceManager).InnerText;
+                        if (nodosEstado.Count == 2 && codigoMotivo == "0000")
                         {
                             break;
                         }
-                        if (innerText != "0000" && innerText != "0001")
+                        if (codigoMotivo != "0000" && codigoMotivo != "0001")
                         {
-                            code = innerText;
+                            code = codigoMotivo;
                             break;
                         }
                     }
@@ -425,14 +418,14 @@ namespace ZENDAREL
         public static bool ResponseBillService_RETSUNAT(Response response, string localPath, string filename, ref string xmlCdr, ref string code, ref string description)
         {
             string path = localPath + "R-" + filename + ".zip";
-            string text = localPath + "R-" + filename + ".xml";
+            string rutaXml = localPath + "R-" + filename + ".xml";
             if (File.Exists(path))
             {
                 File.Delete(path);
             }
-            if (File.Exists(text))
+            if (File.Exists(rutaXml))
             {
-                File.Delete(text);
+                File.Delete(rutaXml);
             }
             if (response.faultcode != null)
             {
@@ -449,9 +442,9 @@ namespace ZENDAREL
                     fileStream.Flush();
                     fileStream.Close();
                 }
-                using (ZipFile zipFile2 = ZipFile.Read(path))
+                using (ZipFile zipFile = ZipFile.Read(path))
                 {
-                    foreach (ZipEntry current in zipFile2)
+                    foreach (ZipEntry current in zipFile)
                     {
                         if (!EntradaEnCarpeta(localPath, current.FileName))
                         {
@@ -462,7 +455,7 @@ namespace ZENDAREL
                 }
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
-                xmlDocument.Load(text);
+                xmlDocument.Load(rutaXml);
                 XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
                 xmlNamespaceManager.AddNamespace("tns", "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2");
                 xmlNamespaceManager.AddNamespace("cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
@@ -472,20 +465,14 @@ namespace ZENDAREL
                     code = item.SelectSingleNode("cbc:ResponseCode", xmlNamespaceManager).InnerText;
                     description = item.SelectSingleNode("cbc:Description", xmlNamespaceManager).InnerText;
                 }
-                int num = 0;
-                string text2 = "";
-                XmlNamespaceManager xmlNamespaceManager2 = new XmlNamespaceManager(xmlDocument.NameTable);
-                xmlNamespaceManager2.AddNamespace("tns", "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2");
-                xmlNamespaceManager2.AddNamespace("cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
-                xmlNamespaceManager2.AddNamespace("cbc", "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2");
-                xmlNamespaceManager2.AddNamespace("ext", "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2");
-                xmlNamespaceManager2.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
-                foreach (XmlNode item2 in xmlDocument.SelectNodes("/tns:ApplicationResponse/cbc:Note", xmlNamespaceManager2))
+                int cantidadNotas = 0;
+                string notas = "";
+                foreach (XmlNode nota in xmlDocument.SelectNodes("/tns:ApplicationResponse/cbc:Note", xmlNamespaceManager))
                 {
-                    text2 = text2 + item2.InnerText + "|";
-                    num++;
+                    notas = notas + nota.InnerText + "|";
+                    cantidadNotas++;
                 }
-                if (num > 0)
+                if (cantidadNotas > 0)
                 {
                     code = "9000";
                 }
@@ -507,15 +494,15 @@ namespace ZENDAREL
         {
             SendEnvelope sendEnvelope = new SendEnvelope();
             ResponseStatus responseStatus = new ResponseStatus();
-            bool retryflag = false;
+            bool respuestaOk = false;
             string descriptionResult = "";
-            string text = "<soapenv:Envelope xmlns:soapenv='http://schemas.xmlsoap.org/soap/envelope/' xmlns:ser='http://service.sunat.gob.pe'>\r\n            <soapenv:Header>\r\n                <wsse:Security soapenv:mustUnderstand='1' \r\n                    xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                    xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd'>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </soapenv:Header>\r\n            <soapenv:Body>\r\n                  <ser:" + method + "><rucComprobante>" + rucComprobante + "</rucComprobante><tipoComprobante>" + tipoComprobante + "</tipoComprobante><serieComprobante>" + serieComprobante + "</serieComprobante><numeroComprobante>" + numeroComprobante + "</numeroComprobante></ser:" + method + "></soapenv:Body></soapenv:Envelope>";
+            string textoSobre = "<soapenv:Envelope xmlns:soapenv='http://schemas.xmlsoap.org/soap/envelope/' xmlns:ser='http://service.sunat.gob.pe'>\r\n            <soapenv:Header>\r\n                <wsse:Security soapenv:mustUnderstand='1' \r\n                    xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd' \r\n                    xmlns:wsu='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd'>\r\n                    <wsse:UsernameToken>\r\n                        <wsse:Username></wsse:Username>\r\n                        <wsse:Password></wsse:Password>\r\n                    </wsse:UsernameToken>\r\n                </wsse:Security>\r\n            </soapenv:Header>\r\n            <soapenv:Body>\r\n                  <ser:" + method + "><rucComprobante>" + rucComprobante + "</rucComprobante><tipoComprobante>" + tipoComprobante + "</tipoComprobante><serieComprobante>" + serieComprobante + "</serieComprobante><numeroComprobante>" + numeroComprobante + "</numeroComprobante></ser:" + method + "></soapenv:Body></soapenv:Envelope>";
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(text);
+            xmlDocument.LoadXml(textoSobre);
             xmlDocument.GetElementsByTagName("wsse:Username")[0].InnerText = oParametros.VUsernameWS;
             xmlDocument.GetElementsByTagName("wsse:Password")[0].InnerText = oParametros.VPasswordWS;
-            text = xmlDocument.InnerXml;
-            SoapEnvelope soapEnvelope = sendEnvelope.Send(oParametros.VServiceCDR, method, text, ref retryflag, ref descriptionResult);
+            textoSobre = xmlDocument.InnerXml;
+            SoapEnvelope soapEnvelope = sendEnvelope.Send(oParametros.VServiceCDR, method, textoSobre, ref respuestaOk, ref descriptionResult);
             // Any fault is mapped to the fixed code "1033" and its message, whatever fault the
             // service returned.
             if (soapEnvelope.GetElementsByTagName("faultstring").Count != 0)
@@ -525,10 +512,10 @@ namespace ZENDAREL
             }
             else
             {
-                XmlNodeList elementsByTagName = soapEnvelope.GetElementsByTagName("content");
-                if (elementsByTagName.Count != 0)
+                XmlNodeList nodosContent = soapEnvelope.GetElementsByTagName("content");
+                if (nodosContent.Count != 0)
                 {
-                    responseStatus.content = Convert.FromBase64String(elementsByTagName[0].InnerText);
+                    responseStatus.content = Convert.FromBase64String(nodosContent[0].InnerText);
                     // statusCode "0" is set only when content is present. With neither a fault nor
                     // content, both stay unset.
                     responseStatus.statusCode = "0";
@@ -548,29 +535,29 @@ namespace ZENDAREL
         /// </summary>
         public static bool ObtenerCDRSUNAT(ref FAC_CABECERA oFacCab, ResponseStatus oResponseStatus, string sCapetaTemporal, string sNombreArchivo, ref string sArchivoXML, ref FAC_CDR oCDR)
         {
-            bool flag = false;
-            bool flag2 = false;
-            string text = sCapetaTemporal + "R-" + sNombreArchivo + ".zip";
+            bool tieneNotas = false;
+            bool resultado = false;
+            string rutaZip = sCapetaTemporal + "R-" + sNombreArchivo + ".zip";
             // sArchivoXML starts as the folder, and each accepted .xml entry name is appended to
             // it. With two .xml entries the second name is appended after the first, for example
             // "dir\a.xmlb.xml".
             sArchivoXML = sCapetaTemporal;
-            if (File.Exists(text))
+            if (File.Exists(rutaZip))
             {
-                File.Delete(text);
+                File.Delete(rutaZip);
             }
             if (oResponseStatus.content != null)
             {
                 try
                 {
                     byte[] content = oResponseStatus.content;
-                    FileStream fileStream = File.Create(text);
+                    FileStream fileStream = File.Create(rutaZip);
                     fileStream.Write(content, 0, content.Length);
                     fileStream.Flush();
                     fileStream.Close();
-                    using (ZipFile zipFile2 = ZipFile.Read(text))
+                    using (ZipFile zipFile = ZipFile.Read(rutaZip))
                     {
-                        foreach (ZipEntry current in zipFile2)
+                        foreach (ZipEntry current in zipFile)
                         {
                             if (current.FileName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) && EntradaEnCarpeta(sCapetaTemporal, current.FileName))
                             {
@@ -585,7 +572,7 @@ namespace ZENDAREL
                     }
                     // These namespaces are passed to InferXmlSchema as ones to ignore when
                     // inferring tables.
-                    string[] ueifaiccTp = new string[6]
+                    string[] namespacesIgnorados = new string[6]
                     {
              "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2",
              "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2",
@@ -601,7 +588,7 @@ namespace ZENDAREL
                     // The table and column names used below, such as "ApplicationResponse",
                     // "Response" and "Note", come from the element names that inference finds in
                     // this file.
-                    dataSet.InferXmlSchema(sArchivoXML, ueifaiccTp);
+                    dataSet.InferXmlSchema(sArchivoXML, namespacesIgnorados);
                     dataSet.ReadXml(sArchivoXML, XmlReadMode.InferSchema);
                     oCDR.XMLCDR = xmlDocument.InnerXml;
                     if (dataSet != null)
@@ -641,13 +628,13 @@ namespace ZENDAREL
                         }
                         if (dataSet.Tables.Contains("Note") && dataSet.Tables["Note"].Rows.Count > 0)
                         {
-                            flag = true;
+                            tieneNotas = true;
                         }
                         // Notes can be inferred either as their own table or as a column on
                         // ApplicationResponse, so both shapes are checked.
                         if (dataSet.Tables["ApplicationResponse"].Columns.Contains("Note"))
                         {
-                            flag = true;
+                            tieneNotas = true;
                         }
                     }
                     // The prefixes are stripped again here so that the code is clean even when the
@@ -664,7 +651,7 @@ namespace ZENDAREL
                         // "01" in this block.
                         if (oCDR.ResponseCode == "0")
                         {
-                            if (flag)
+                            if (tieneNotas)
                             {
                                 oFacCab.COD_ESTD_SUNAT = "103";
                             }
@@ -685,14 +672,14 @@ namespace ZENDAREL
                             oFacCab.EST_PROCESO = "01";
                         }
                     }
-                    flag2 = ((dataSet != null) ? true : false);
+                    resultado = dataSet != null;
                 }
                 catch
                 {
-                    flag2 = false;
+                    resultado = false;
                 }
             }
-            return flag2;
+            return resultado;
         }
         /// <summary>
         /// Cancellation variant of ObtenerCDRSUNAT. It also stores the CDR XML in DOC_TRIB_XML_RPTA
@@ -701,26 +688,26 @@ namespace ZENDAREL
         /// </summary>
         public static bool ObtenerCDRSUNAT_Baja(ref FAC_CABECERA oFacCab, ResponseStatus oResponseStatus, string sCapetaTemporal, string sNombreArchivo, ref string sArchivoXML, ref FAC_CDR oCDR)
         {
-            bool flag = false;
-            bool flag2 = false;
-            string text = sCapetaTemporal + "R-" + sNombreArchivo + ".zip";
+            bool tieneNotas = false;
+            bool resultado = false;
+            string rutaZip = sCapetaTemporal + "R-" + sNombreArchivo + ".zip";
             sArchivoXML = sCapetaTemporal;
-            if (File.Exists(text))
+            if (File.Exists(rutaZip))
             {
-                File.Delete(text);
+                File.Delete(rutaZip);
             }
             if (oResponseStatus.content != null)
             {
                 try
                 {
                     byte[] content = oResponseStatus.content;
-                    FileStream fileStream = File.Create(text);
+                    FileStream fileStream = File.Create(rutaZip);
                     fileStream.Write(content, 0, content.Length);
                     fileStream.Flush();
                     fileStream.Close();
-                    using (ZipFile zipFile2 = ZipFile.Read(text))
+                    using (ZipFile zipFile = ZipFile.Read(rutaZip))
                     {
-                        foreach (ZipEntry current in zipFile2)
+                        foreach (ZipEntry current in zipFile)
                         {
                             if (current.FileName.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) && EntradaEnCarpeta(sCapetaTemporal, current.FileName))
                             {
@@ -733,7 +720,7 @@ namespace ZENDAREL
                             }
                         }
                     }
-                    string[] ueifaiccTp = new string[5]
+                    string[] namespacesIgnorados = new string[5]
                     {
              "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2",
              "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2",
@@ -745,7 +732,7 @@ namespace ZENDAREL
                     XmlDocument xmlDocument = new XmlDocument();
                     xmlDocument.XmlResolver = null;
                     xmlDocument.Load(sArchivoXML);
-                    dataSet.InferXmlSchema(sArchivoXML, ueifaiccTp);
+                    dataSet.InferXmlSchema(sArchivoXML, namespacesIgnorados);
                     dataSet.ReadXml(sArchivoXML, XmlReadMode.InferSchema);
                     oCDR.XMLCDR = xmlDocument.InnerXml;
                     oFacCab.DOC_TRIB_XML_RPTA = oCDR.XMLCDR;
@@ -773,22 +760,22 @@ namespace ZENDAREL
                         }
                         if (dataSet.Tables.Contains("Note") && dataSet.Tables["Note"].Rows.Count > 0)
                         {
-                            flag = true;
+                            tieneNotas = true;
                         }
                         if (dataSet.Tables["ApplicationResponse"].Columns.Contains("Note"))
                         {
-                            flag = true;
+                            tieneNotas = true;
                         }
                     }
                     oCDR.ResponseCode = oCDR.ResponseCode.Replace("soap-env:Server.", "");
                     oCDR.ResponseCode = oCDR.ResponseCode.Replace("soap-env:Client.", "");
-                    // num keeps the parsed value for the range checks below. Negative codes fall
+                    // codigo keeps the parsed value for the range checks below. Negative codes fall
                     // into the "< 2000" branch.
-                    if (int.TryParse(oCDR.ResponseCode, out int num))
+                    if (int.TryParse(oCDR.ResponseCode, out int codigo))
                     {
                         if (oCDR.ResponseCode == "0")
                         {
-                            if (flag)
+                            if (tieneNotas)
                             {
                                 oFacCab.COD_ESTD_SUNAT = "103";
                             }
@@ -799,7 +786,7 @@ namespace ZENDAREL
                             oFacCab.EST_PROCESO = "01";
                             oFacCab.TXT_RESP = "2";
                         }
-                        else if (num < 2000)
+                        else if (codigo < 2000)
                         {
                             oFacCab.COD_ESTD_SUNAT = "101";
                             oFacCab.EST_PROCESO = "02";
@@ -807,11 +794,11 @@ namespace ZENDAREL
                         }
                         else
                         {
-                            // For 2000 to 3999 the status is first set to "104". Then, if num is
+                            // For 2000 to 3999 the status is first set to "104". Then, if codigo is
                             // listed in the STB_Codigo_Infor_Anul setting (';'-separated
                             // integers), the document's current state is queried. If that query
                             // returns estadoCp "2", the status becomes "102".
-                            if (num >= 2000 && num <= 3999)
+                            if (codigo >= 2000 && codigo <= 3999)
                             {
                                 oFacCab.COD_ESTD_SUNAT = "104";
                                 oFacCab.EST_PROCESO = "01";
@@ -821,27 +808,27 @@ namespace ZENDAREL
                                     // A missing setting or a non-integer entry throws inside this
                                     // try and is swallowed, which leaves the "104" status in
                                     // place.
-                                    string[] array = ConfigurationManager.AppSettings["STB_Codigo_Infor_Anul"].Split(';');
-                                    for (int i = 0; i < array.Length; i++)
+                                    string[] codigosAnulacion = ConfigurationManager.AppSettings["STB_Codigo_Infor_Anul"].Split(';');
+                                    for (int i = 0; i < codigosAnulacion.Length; i++)
                                     {
-                                        if (num == Convert.ToInt32(array[i]))
+                                        if (codigo == Convert.ToInt32(codigosAnulacion[i]))
                                         {
-                                            ClsCpe_Cabecera_DA obj = new ClsCpe_Cabecera_DA();
+                                            ClsCpe_Cabecera_DA objdata = new ClsCpe_Cabecera_DA();
                                             string sMnsjError = string.Empty;
                                             try
                                             {
-                                                DataTable dataTable3 = obj.consultaNumcpesBoletasDAIntegracion(ref sMnsjError, oFacCab.COD_TIP_CPE, oFacCab.TXT_SERIE, oFacCab.TXT_CORRELATIVO, oFacCab.COD_CLIENTE_EMIS);
+                                                DataTable dtComprobante = objdata.consultaNumcpesBoletasDAIntegracion(ref sMnsjError, oFacCab.COD_TIP_CPE, oFacCab.TXT_SERIE, oFacCab.TXT_CORRELATIVO, oFacCab.COD_CLIENTE_EMIS);
                                                 DocumentoInterface documentoInterface = new DocumentoInterface();
                                                 // With no matching rows, documentoInterface is sent
                                                 // with its default values.
-                                                if (dataTable3.Rows.Count > 0)
+                                                if (dtComprobante.Rows.Count > 0)
                                                 {
-                                                    documentoInterface.numRuc = dataTable3.Rows[0]["NUM_RUC_EMIS"].ToString();
-                                                    documentoInterface.codComp = dataTable3.Rows[0]["COD_TIP_CPE"].ToString();
-                                                    documentoInterface.numeroSerie = dataTable3.Rows[0]["TXT_SERIE"].ToString();
-                                                    documentoInterface.numero = dataTable3.Rows[0]["TXT_CORRELATIVO"].ToString();
-                                                    documentoInterface.fechaEmision = Convert.ToDateTime(dataTable3.Rows[0]["FEC_EMIS"].ToString()).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-                                                    documentoInterface.monto = Convert.ToDecimal(dataTable3.Rows[0]["MNT_TOT"]);
+                                                    documentoInterface.numRuc = dtComprobante.Rows[0]["NUM_RUC_EMIS"].ToString();
+                                                    documentoInterface.codComp = dtComprobante.Rows[0]["COD_TIP_CPE"].ToString();
+                                                    documentoInterface.numeroSerie = dtComprobante.Rows[0]["TXT_SERIE"].ToString();
+                                                    documentoInterface.numero = dtComprobante.Rows[0]["TXT_CORRELATIVO"].ToString();
+                                                    documentoInterface.fechaEmision = Convert.ToDateTime(dtComprobante.Rows[0]["FEC_EMIS"].ToString()).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+                                                    documentoInterface.monto = Convert.ToDecimal(dtComprobante.Rows[0]["MNT_TOT"]);
                                                 }
                                                 RespuestaEstadoDocInterface respuestaEstadoDocInterface = Cls_Consultas_Api.ObtenerEstadoComprobante(documentoInterface);
                                                 if (respuestaEstadoDocInterface.data == null)
@@ -882,14 +869,14 @@ namespace ZENDAREL
                         oFacCab.COD_ESTD_SUNAT = "101";
                         oFacCab.TXT_RESP = "1";
                     }
-                    flag2 = true;
+                    resultado = true;
                 }
                 catch (Exception)
                 {
-                    flag2 = false;
+                    resultado = false;
                 }
             }
-            return flag2;
+            return resultado;
         }
     }
 }
