@@ -985,8 +985,7 @@ namespace ZENDAREL
             string rutaTemporal = oParametros.VRutaTemporal;
             string rutaFirmado = oParametros.VRutaTemplateFirmado;
 
-            ClsFirmarDigital servicioFirmaDigital = new ClsFirmarDigital();
-            ClsFirmaDigitalv2 servicioFirmaDigital_v2 = new ClsFirmaDigitalv2();
+            ClsFirmaDigitalv2 servicioFirmaDigital = new ClsFirmaDigitalv2();
 
             Cls_CrearPdf servicioPdf = new Cls_CrearPdf();
             Cls_Validacion_Dias_Emision servicioValidacion = new Cls_Validacion_Dias_Emision();
@@ -1010,7 +1009,7 @@ namespace ZENDAREL
 
                 ClsLog.Debug("Creo corretamente el XMl en la carpeta temporal");
 
-                blOk = servicioFirmaDigital_v2.FimaDigitalv2(oParametros, nombre_archivo, ref ContenidoXml);
+                blOk = servicioFirmaDigital.FimaDigitalv2(oParametros, nombre_archivo, ref ContenidoXml);
                 if (!blOk)
                 {
                     throw new InvalidOperationException("Fallo al firmar xml");
