@@ -137,7 +137,7 @@ namespace ZENDAREL
             tienda.Open(OpenFlags.ReadOnly);
             // Passing true returns only certificates that pass validation. The store is opened for
             // the current user location.
-            X509Certificate2 cert = tienda.Certificates.Find(X509FindType.FindBySerialNumber, serie, true).OfType<X509Certificate2>().FirstOrDefault(); ;
+            X509Certificate2 cert = tienda.Certificates.Find(X509FindType.FindBySerialNumber, serie, true).OfType<X509Certificate2>().FirstOrDefault();
             tienda.Close();
 
             return cert;
@@ -217,7 +217,7 @@ namespace ZENDAREL
                 // Passing true to Find returns only certificates that pass validation, so an
                 // expired, untrusted or revoked certificate with a matching serial is not
                 // returned.
-                oCertificado = tienda1.Certificates.Find(X509FindType.FindBySerialNumber, sSerie, true).OfType<X509Certificate2>().FirstOrDefault(); ;
+                oCertificado = tienda1.Certificates.Find(X509FindType.FindBySerialNumber, sSerie, true).OfType<X509Certificate2>().FirstOrDefault();
                 tienda1.Close();
                 // True only means the store was opened and searched; when no valid certificate
                 // matches the serial, oCertificado is still null, so callers must check it as well

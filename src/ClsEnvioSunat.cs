@@ -690,11 +690,11 @@ namespace ZENDAREL
             bool result = false;
             string codigo_error = "", descrip_error = "", xmlRpta = "", tipoMedioEnvioAEnviar = "", rutaGuardarXMLRta = "";
 
-            string sRutaFirmadoGR = oParametros.VRutaTemplateFirmado;
-            string servicioSunatGR = oParametros.WsUrlServiceBillRet1;
-            string usuarioGR = oParametros.VUsernameWS;
-            string claveGR = oParametros.VPasswordWS;
-            string MetodoWebServiceGR = oParametros.VServiceMe;
+            string sRutaFirmadoRET = oParametros.VRutaTemplateFirmado;
+            string servicioSunatRET = oParametros.WsUrlServiceBillRet1;
+            string usuarioRET = oParametros.VUsernameWS;
+            string claveRET = oParametros.VPasswordWS;
+            string MetodoWebServiceRET = oParametros.VServiceMe;
             GARTALIO_DA.ClstblErrores_DA _erroresSunat_RET = new GARTALIO_DA.ClstblErrores_DA();
             GARTALIO_DA.ClsQuerys _eq = new GARTALIO_DA.ClsQuerys();
             GARTALIO_DA.ClsConexionMysql _ecm = new GARTALIO_DA.ClsConexionMysql();
@@ -702,21 +702,21 @@ namespace ZENDAREL
 
             try
             {
-                result = ComprimirArchivo(sRutaFirmadoGR + pnombrearchivo + ".XML", sRutaFirmadoGR + pnombrearchivo + ".ZIP");
+                result = ComprimirArchivo(sRutaFirmadoRET + pnombrearchivo + ".XML", sRutaFirmadoRET + pnombrearchivo + ".ZIP");
                 if (!result) throw new InvalidOperationException("Fallo en comprimir XML");
-                String filetosend = Path.GetFileName(sRutaFirmadoGR + pnombrearchivo + ".zip");
-                Byte[] documento = File.ReadAllBytes(sRutaFirmadoGR + pnombrearchivo + ".zip");
+                String filetosend = Path.GetFileName(sRutaFirmadoRET + pnombrearchivo + ".zip");
+                Byte[] documento = File.ReadAllBytes(sRutaFirmadoRET + pnombrearchivo + ".zip");
 
 
                 ClsLog.Debug("Inicio Llamada Web Service Sunat :" + oCabeceraRET.TXT_SERIE + "-" + oCabeceraRET.TXT_CORRELATIVO +
                     "-" + oCabeceraRET.COD_CLIENTE_EMIS + "- " + oCabeceraRET.NOM_RZN_SOC_EMIS);
-                Response respuesta = WsConex_Sunat.SendBill_RET_SUNAT(servicioSunatGR, usuarioGR, claveGR, filetosend,
-                    documento, MetodoWebServiceGR, ref tipoMedioEnvioAEnviar, oCabeceraRET);
+                Response respuesta = WsConex_Sunat.SendBill_RET_SUNAT(servicioSunatRET, usuarioRET, claveRET, filetosend,
+                    documento, MetodoWebServiceRET, ref tipoMedioEnvioAEnviar, oCabeceraRET);
                 ClsLog.Debug("Fin Llamada Web Service Sunat :" + oCabeceraRET.TXT_SERIE + "-" + oCabeceraRET.TXT_CORRELATIVO +
                     "-" + oCabeceraRET.COD_CLIENTE_EMIS + "- " + oCabeceraRET.NOM_RZN_SOC_EMIS);
 
 
-                if (WsConex_Sunat.ResponseBillService_RETSUNAT(respuesta, sRutaFirmadoGR,
+                if (WsConex_Sunat.ResponseBillService_RETSUNAT(respuesta, sRutaFirmadoRET,
                     oCabeceraRET.NOMBRE_ARCHIVO, ref xmlRpta, ref codigo_error, ref descrip_error))
                 {
                     oCabeceraRET.DOC_TRIB_XML_RPTA_RET = xmlRpta;
@@ -761,7 +761,6 @@ namespace ZENDAREL
             }
             catch (Exception)
             {
-                GARTALIO_DA.Cls_Servicio_Envio_DA _servicioDa = new GARTALIO_DA.Cls_Servicio_Envio_DA();
                 result = false;
             }
             return result;

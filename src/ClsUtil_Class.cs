@@ -49,7 +49,7 @@ namespace ZENDAREL
                         System.Data.DataSet ods = new System.Data.DataSet();
                         try
                         {
-                            System.String[] url = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
+                            System.String[] namespacesIgnorados = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2",
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2",
                                 "http://www.w3.org/2000/09/xmldsig#",
@@ -58,7 +58,7 @@ namespace ZENDAREL
                             // The schema is inferred first with these namespaces, so the UBL
                             // elements turn into the tables read below: ApplicationResponse,
                             // Response and Note.
-                            ods.InferXmlSchema(new System.IO.StringReader(ocabecera.DOC_TRIB_XML_RPTA), url);
+                            ods.InferXmlSchema(new System.IO.StringReader(ocabecera.DOC_TRIB_XML_RPTA), namespacesIgnorados);
                             ods.ReadXml(new System.IO.StringReader(ocabecera.DOC_TRIB_XML_RPTA), XmlReadMode.InferSchema);
                             if (ods != null)
                             {
@@ -353,13 +353,13 @@ namespace ZENDAREL
                         System.Data.DataSet ods = new System.Data.DataSet();
                         try
                         {
-                            System.String[] url = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
+                            System.String[] namespacesIgnorados = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2",
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2",
                                 "http://www.w3.org/2000/09/xmldsig#",
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2"
                             };
-                            ods.InferXmlSchema(new System.IO.StringReader(ocabeceraGR.DOC_TRIB_XML_RPTA), url);
+                            ods.InferXmlSchema(new System.IO.StringReader(ocabeceraGR.DOC_TRIB_XML_RPTA), namespacesIgnorados);
                             ods.ReadXml(new System.IO.StringReader(ocabeceraGR.DOC_TRIB_XML_RPTA), XmlReadMode.InferSchema);
                             if (ods != null)
                             {
@@ -522,13 +522,13 @@ namespace ZENDAREL
                         System.Data.DataSet ods = new System.Data.DataSet();
                         try
                         {
-                            System.String[] url = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
+                            System.String[] namespacesIgnorados = { "urn:oasis:names:specification:ubl:schema:xsd:ApplicationResponse-2" ,
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2",
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2",
                                 "http://www.w3.org/2000/09/xmldsig#",
                                 "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2"
                             };
-                            ods.InferXmlSchema(new System.IO.StringReader(ocabeceraRET.DOC_TRIB_XML_RPTA_RET), url);
+                            ods.InferXmlSchema(new System.IO.StringReader(ocabeceraRET.DOC_TRIB_XML_RPTA_RET), namespacesIgnorados);
                             ods.ReadXml(new System.IO.StringReader(ocabeceraRET.DOC_TRIB_XML_RPTA_RET), XmlReadMode.InferSchema);
                             if (ods != null)
                             {

@@ -339,8 +339,8 @@ namespace ZENDAREL
         /// <summary>
         /// Renders the dispatch guide under the keys objCabGR and objListGRDet.
         /// </summary>
-        public bool GenerarXmlVelocyty_GuiaRemision(FAC_CABECERA_GUIA_REMISION oCabeceraRET,
-                                                    List<FAC_DET_CABECERA_GUIA_REMISION> oDetCabeceraRET,
+        public bool GenerarXmlVelocyty_GuiaRemision(FAC_CABECERA_GUIA_REMISION oCabeceraGR,
+                                                    List<FAC_DET_CABECERA_GUIA_REMISION> oDetCabeceraGR,
                                                     FAC_PARAMETROS oParametros,
                                                     ref string ContenidoXml,
                                                     string sPlantillaXML)
@@ -353,8 +353,8 @@ namespace ZENDAREL
                 VelocityContext context = new VelocityContext();
                 StringWriter writer = new StringWriter();
 
-                context.Put("objCabGR", oCabeceraRET);
-                context.Put("objListGRDet", oDetCabeceraRET);
+                context.Put("objCabGR", oCabeceraGR);
+                context.Put("objListGRDet", oDetCabeceraGR);
 
 
                 VelocityEngine vltEngine = new VelocityEngine();

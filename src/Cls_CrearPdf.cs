@@ -335,7 +335,7 @@ namespace ZENDAREL
             process.BeginErrorReadLine();
 
             var buffer = new Byte[32768];
-            Byte[] array;
+            Byte[] salida;
             int nRead;
             using (var ms = new MemoryStream())
             {
@@ -346,20 +346,20 @@ namespace ZENDAREL
                         break;
                     ms.Write(buffer, 0, nRead);
                 }
-                array = ms.ToArray();
+                salida = ms.ToArray();
             }
             // The wait is capped at 60 s. If the process is still running, reading ExitCode throws
             // and the caller's catch handles it.
             process.WaitForExit(60000);
-            int n = process.ExitCode;
+            int codigoSalida = process.ExitCode;
             process.Close();
 
-            if (n != 0)
+            if (codigoSalida != 0)
             {
                 return null;
             }
 
-            return array;
+            return salida;
         }
         /// <summary>
         /// Reads a whole file into oBytesArchivo. It returns false on any I/O error, and files
@@ -516,7 +516,6 @@ namespace ZENDAREL
             try
             {
                 VelocityContext context = new VelocityContext();
-                string sMontoenLetras = oCabeceraRET.TXT_TOTAL_EN_LETRAS;
 
                 
 
